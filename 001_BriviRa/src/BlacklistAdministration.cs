@@ -158,7 +158,7 @@ public static class BlacklistAdministration
             // equals BlacklistKeys.MaxBytes, hence the 256 KiB message.
             return Results.BadRequest("Форма не прочитана. Размер TXT ограничен 256 КиБ.");
         }
-        catch (BlacklistStoreException error) when (error.IsBusy)
+        catch (DatabaseException error) when (error.IsBusy)
         {
             // Only a busy store maps to 503; other store errors propagate.
             return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);

@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -37,6 +38,58 @@ internal static partial class BlacklistKeys
     /// <summary>Канонический отпечаток SHA256 для переданных байтов.</summary>
     internal static string Canonical(ReadOnlySpan<byte> source) =>
         Prefix + Convert.ToHexString(SHA256.HashData(source));
+
+    /// <summary>
+    /// Strict UTF-8, at most MaxLines lines; '#' starts a comment and blank lines are skipped. The
+    /// first column is an OpenSSH public key (type, base64 blob, optional comment) or a SHA256
+    /// fingerprint.
+    /// </summary>
+    internal static string[] Parse(ReadOnlySpan<byte> source, CancellationToken cancellationToken)
+    {
+        string text;
+        try
+        {
+            text = Utf8.GetString(source);
+        }
+        catch (DecoderFallbackException)
+        {
+            throw new FormatException("Файл не в кодировке UTF-8.");
+        }
+        var lines = text.Split('\n');
+        if (lines.Length > MaxLines)
+        {
+            throw new FormatException("Файл длиннее 4096 строк.");
+        }
+        var keys = new List<string>();
+        foreach (var raw in lines)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            var comment = raw.IndexOf('#');
+            var columns = (comment < 0 ? raw : raw[..comment]).Split(
+                (char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+            if (columns.Length == 0)
+            {
+                continue;
+            }
+            keys.Add(columns.Length > 1 && TryDecodeKey(columns[0], columns[1]) is { } blob
+                ? Canonical(blob)
+                : Normalize(columns[0]));
+        }
+        return keys.ToArray();
+    }
+
+    /// <summary>The blob of an OpenSSH key starts with its own type name, which must match.</summary>
+    private static byte[]? TryDecodeKey(string type, string base64)
+    {
+        var blob = new byte[base64.Length];
+        if (!Convert.TryFromBase64String(base64, blob, out var length) || length < 4)
+        {
+            return null;
+        }
+        var name = BinaryPrimitives.ReadUInt32BigEndian(blob);
+        return name == (uint)type.Length && length >= 4 + type.Length &&
+            Encoding.ASCII.GetString(blob, 4, type.Length) == type ? blob[..length] : null;
+    }
 
     /// <summary>Читает файл не больше 256 КиБ и разбирает его в отпечатки.</summary>
     public static async Task<string[]> ReadAsync(Stream stream, CancellationToken cancellationToken)

@@ -1,4 +1,3 @@
-using BriviRa.Sqlite;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 
@@ -102,7 +101,10 @@ public sealed class BlacklistStore
         {
             if (create)
                 database.Execute(
-                    "PRAGMA journal_mode=WAL; PRAGMA busy_timeout=5000;");
+                    "PRAGMA journal_mode=WAL; PRAGMA busy_timeout=5000;" +
+                    "CREATE TABLE IF NOT EXISTS blocked_senders (" +
+                    "fingerprint TEXT PRIMARY KEY NOT NULL, first_added_unix_ms INTEGER NOT NULL" +
+                    ") WITHOUT ROWID, STRICT;");
             else
                 database.Execute("PRAGMA busy_timeout=5000;");
             return new BlacklistStore(configuredPath);
@@ -129,7 +131,7 @@ public sealed class BlacklistStore
             if (++consumed > 4096)
                 throw new FormatException(
                     "A block request names too many certificates.");
-            canonical.Add(BlacklistKeys.CanonicalSpkiBase64(fingerprint));
+            canonical.Add(BlacklistKeys.Normalize(fingerprint));
         }
         // An empty or all-duplicate-free-of-nothing input never opens the database.
         if (canonical.Count == 0) return 0;
@@ -169,9 +171,9 @@ public sealed class BlacklistStore
         var entries = new List<BlacklistEntry>();
         while (statement.Step())
             entries.Add(new BlacklistEntry(
-                statement.Text(0),
+                statement.ReadText(0),
                 DateTimeOffset.FromUnixTimeMilliseconds(
-                    statement.Integer(1))));
+                    statement.ReadInteger(1))));
         return entries.ToArray();
     }
 
@@ -181,7 +183,7 @@ public sealed class BlacklistStore
     public bool Contains(string canonicalFingerprint)
     {
         if (!string.Equals(
-                BlacklistKeys.CanonicalSpkiBase64(canonicalFingerprint),
+                BlacklistKeys.Normalize(canonicalFingerprint),
                 canonicalFingerprint,
                 StringComparison.Ordinal))
             throw new ArgumentException(
@@ -233,7 +235,7 @@ public sealed class BlacklistStore
             if (_sqliteLibraryPath is null)
             {
                 _sqliteLibraryPath = sqliteLibraryPath;
-                Database.Initialize(sqliteLibraryPath);
+                Database.LoadExactLibrary(sqliteLibraryPath);
                 _sqliteReady = true;
             }
             if (!_sqliteReady || !string.Equals(
@@ -316,7 +318,7 @@ public sealed class BlockedSenderGate
         if (context.Response.HasStarted)
             throw new InvalidOperationException(
                 "Peer authentication must occur before the blacklist gate.");
-        var fingerprint = BlacklistKeys.CanonicalSpkiBase64(verifiedSpki);
+        var fingerprint = BlacklistKeys.Canonical(verifiedSpki);
         if (!_store.Contains(fingerprint)) return false;
 
         context.Abort();
@@ -416,7 +418,7 @@ public sealed class ExchangeReplayStore
             "SELECT id FROM brivira_identity WHERE key='installation';");
         if (!statement.Step() ||
             !string.Equals(
-                statement.Text(0),
+                statement.ReadText(0),
                 expected,
                 StringComparison.Ordinal))
             throw new InvalidDataException(

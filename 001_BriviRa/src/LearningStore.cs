@@ -19,7 +19,7 @@ public sealed partial class LearningStore
     internal LearningStore(string databasePath, Guid installationId, TimeProvider timeProvider)
     {
         // The empty GUID is rejected because the identifier is handed to
-        // ExchangeReplayStore.Configure on every connection.
+        // ExchangeReplayStore.RequireInstallationId on every connection.
         if (installationId == Guid.Empty)
             throw new ArgumentException("The installation ID is invalid.", nameof(installationId));
 
@@ -184,6 +184,52 @@ public sealed partial class LearningStore
         return TryRecordVerified(signingSpki, role, name, address, observedIp, profile, requestId, issuedAtUnixSeconds, null);
     }
 
+    /// <summary>
+    /// Records or refreshes a verified peer as a candidate while the learning window is active.
+    /// observedAt is the observation time; null means the store's clock.
+    /// </summary>
+    private bool TryRecordVerified(string signingSpki, string? role, string? name, string? address, string? observedIp, string? profile, string requestId, long issuedAtUnixSeconds, DateTimeOffset? observedAt)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(signingSpki);
+        ArgumentException.ThrowIfNullOrWhiteSpace(requestId);
+        var fingerprint = BlacklistKeys.Canonical(Convert.FromBase64String(signingSpki));
+        using var database = Open();
+        if (!CanManage(database) || !HasTable(database, "learning_candidates"))
+            return false;
+        database.Execute("BEGIN IMMEDIATE;");
+        if (!TryGetNow(database, out var nowTicks))
+        {
+            database.Execute("COMMIT;");
+            return false;
+        }
+        using (var upsert = database.Prepare("""
+            INSERT INTO learning_candidates
+                (fingerprint, signing_spki, role, name, address, observed_ip, profile, first_seen_utc_ticks, last_seen_utc_ticks)
+            VALUES (?1, ?2, ?3, ?4, ?5, ?6, ?7, ?8, ?8)
+            ON CONFLICT(fingerprint) DO UPDATE SET
+                signing_spki = excluded.signing_spki,
+                role = excluded.role,
+                name = excluded.name,
+                address = excluded.address,
+                observed_ip = excluded.observed_ip,
+                profile = excluded.profile,
+                last_seen_utc_ticks = excluded.last_seen_utc_ticks;
+            """))
+        {
+            upsert.BindText(1, fingerprint);
+            upsert.BindText(2, signingSpki);
+            upsert.BindText(3, role ?? "");
+            upsert.BindText(4, name ?? "");
+            upsert.BindText(5, address ?? "");
+            upsert.BindText(6, observedIp ?? "");
+            upsert.BindText(7, profile ?? "");
+            upsert.BindInteger(8, observedAt?.UtcTicks ?? nowTicks);
+            upsert.Execute();
+        }
+        database.Execute("COMMIT;");
+        return true;
+    }
+
     public bool TryGrantHttp(string canonicalFingerprint, string origin)
     {
         return TryGrantPairing(canonicalFingerprint, PairingModes.Http, origin);
@@ -286,9 +332,9 @@ public sealed partial class LearningStore
         var database = Database.Open(_databasePath, create: false);
         try
         {
-            // Configure runs on every connection. If it fails, the handle is closed before the
+            // The installation check runs on every connection. If it fails, the handle is closed before the
             // exception propagates.
-            ExchangeReplayStore.Configure(database, _installationId);
+            ExchangeReplayStore.RequireInstallationId(database, _installationId);
             return database;
         }
         catch
@@ -383,6 +429,13 @@ public sealed partial class LearningStore
     {
         // Stored values are UTC ticks, so the offset is always zero.
         return new DateTimeOffset(statement.ReadInteger(column), TimeSpan.Zero);
+    }
+
+    /// <summary>The pairing modes that the learning_pairings CHECK allows.</summary>
+    private static class PairingModes
+    {
+        public const string Http = "HTTP";
+        public const string Tcp = "TCP";
     }
 
     private static void CreatePairingTable(Database database)

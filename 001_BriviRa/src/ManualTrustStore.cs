@@ -20,7 +20,7 @@ public sealed class ManualTrustStore
         try
         {
             using var database = Database.Open(_databasePath, create: false);
-            ExchangeReplayStore.Configure(database, _installationId);
+            ExchangeReplayStore.RequireInstallationId(database, _installationId);
             // A store without the friend_keys table reports no entry instead of failing.
             using var table = database.Prepare("SELECT EXISTS(SELECT 1 FROM sqlite_schema WHERE type = 'table' AND name = 'friend_keys');");
             if (!table.Step() || table.ReadInteger(0) != 1L)
@@ -42,11 +42,14 @@ public sealed class ManualTrustStore
         {
             using var database = Database.Open(_databasePath, create: false);
             database.Execute("BEGIN IMMEDIATE;");
-            ExchangeReplayStore.Configure(database, _installationId);
+            ExchangeReplayStore.RequireInstallationId(database, _installationId);
             database.Execute("""
-                INSERT INTO friend_keys (key_id, fingerprint, plugin_ipc_json, trusted)
-                VALUES (?, ?, ?, 1)
-                ON CONFLICT DO NOTHING;
+                CREATE TABLE IF NOT EXISTS friend_keys (
+                    key_id TEXT PRIMARY KEY NOT NULL,
+                    fingerprint TEXT NOT NULL,
+                    plugin_ipc_json TEXT NOT NULL,
+                    trusted INTEGER NOT NULL
+                ) WITHOUT ROWID;
                 """);
             using (var insert = database.Prepare("""
                 INSERT INTO friend_keys (key_id, fingerprint, plugin_ipc_json, trusted)

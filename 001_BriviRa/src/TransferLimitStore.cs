@@ -28,8 +28,8 @@ public sealed class TransferLimitStore
     {
         using var database = Database.Open(databasePath, false);
         database.Execute("BEGIN IMMEDIATE;");
-        ExchangeReplayStore.Configure(database, installationId);
-        using (var row = database.Prepare("SELECT EXISTS(SELECT 1 FROM transfer_session WHERE active = 1);"))
+        ExchangeReplayStore.RequireInstallationId(database, installationId);
+        using (var row = database.Prepare("SELECT EXISTS(SELECT 1 FROM transfer_limits WHERE id = 1);"))
         {
             if (!row.Step())
                 return (null, null);
@@ -39,8 +39,8 @@ public sealed class TransferLimitStore
         // QueueMaximum is null.
         var supportsWaiting = HasQueueMaximum(database);
         using var statement = database.Prepare(supportsWaiting
-            ? "SELECT maximum, queue_maximum FROM transfer_session WHERE active = 1;"
-            : "SELECT maximum FROM transfer_session WHERE active = 1;");
+            ? "SELECT maximum, queue_maximum FROM transfer_limits WHERE id = 1;"
+            : "SELECT maximum FROM transfer_limits WHERE id = 1;");
         if (!statement.Step())
             return (null, null);
 
@@ -66,7 +66,7 @@ public sealed class TransferLimitStore
 
         using var database = Database.Open(databasePath, false);
         database.Execute("BEGIN IMMEDIATE;");
-        ExchangeReplayStore.Configure(database, installationId);
+        ExchangeReplayStore.RequireInstallationId(database, installationId);
         // The single row is fixed at id 1, so there is only ever one limits record.
         database.Execute($"""
             CREATE TABLE IF NOT EXISTS transfer_limits (

@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace BriviRa.Administration;
 
 /// <summary>
-/// Keeps administrators in an encrypted index whose entries must match the *.admin credential files
+/// Keeps administrators in an encrypted index whose entries must match the *.bpa credential files
 /// one to one. A super entry has no stored login.
 /// </summary>
 public sealed class AdminDirectory
@@ -70,7 +70,7 @@ public sealed class AdminDirectory
     {
         if (!credentials.HasValidAccounts())
             throw new InvalidDataException("Credential store is missing or unreadable.");
-        var files = Directory.EnumerateFiles(directory, "*.admin").Select(Path.GetFileNameWithoutExtension).ToHashSet(StringComparer.Ordinal);
+        var files = Directory.EnumerateFiles(directory, "*.bpa").Select(Path.GetFileNameWithoutExtension).ToHashSet(StringComparer.Ordinal);
         if (!File.Exists(IndexPath))
         {
             // With no index, exactly one credential file is taken as the super administrator. Its

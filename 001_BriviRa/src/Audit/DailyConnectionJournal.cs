@@ -24,6 +24,10 @@ public sealed partial class DailyConnectionJournal
                 UnixFileMode.UserExecute;
     private const UnixFileMode PrivateFile = UnixFileMode.UserRead | UnixFileMode.UserWrite;
     /// <summary>
+    /// A scheme that makes a bare host parse as an absolute URI, so its host type can be read.
+    /// </summary>
+    private const string HostProbePrefix = "journal://";
+    /// <summary>
     /// The enum converters write names and reject numeric enum values when reading.
     /// </summary>
     private static readonly JsonSerializerOptions Json = new()
@@ -61,11 +65,11 @@ public sealed partial class DailyConnectionJournal
         // Normalizing and trimming the trailing separator makes "/var/j/" and "/var/j" one lock
         // key.
         _directory = Path.TrimEndingDirectorySeparator(Path.GetFullPath(directory));
-        // The journal directory is checked against the application base directory
+        // The journal directory is checked against the launch working directory
         // before any directory or file is touched.
-        string relative = Path.GetRelativePath(AppContext.BaseDirectory, _directory);
-        if (!Path.IsPathRooted(relative) && relative != "." &&
-            !relative.StartsWith("." + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+        string relative = Path.GetRelativePath(Environment.CurrentDirectory, _directory);
+        if (Path.IsPathRooted(relative) || relative == ".." ||
+            relative.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal))
             throw new ArgumentException(
                 "The journal directory must be the launch working directory or an existing descendant.",
                 nameof(directory));
@@ -98,25 +102,25 @@ public sealed partial class DailyConnectionJournal
         // before trusting its shape for event construction.
         if (!Enum.IsDefined(outcome) ||
             reason is { } illegalReason && !Enum.IsDefined(illegalReason) ||
-            outcome == ConnectionOutcome.Accepted != !reason.HasValue ||
+            outcome == ConnectionOutcome.Allowed != !reason.HasValue ||
             outcome == ConnectionOutcome.UnknownPeer !=
             (reason == ConnectionRejectionReason.UnknownCertificate))
             throw new ArgumentException("The connection outcome and rejection reason are inconsistent.");
         // Accepted needs a peer with a role, UnknownPeer needs a peer, and MissingCertificate must
         // have none.
-        if (outcome == ConnectionOutcome.Accepted && peer?.Role is null ||
+        if (outcome == ConnectionOutcome.Allowed && peer?.Role is null ||
             !((outcome != ConnectionOutcome.UnknownPeer || peer is not null) &&
               (reason != ConnectionRejectionReason.MissingCertificate || peer is null)))
             throw new ArgumentException("A peer is required only for a peer-attributable outcome.");
         if (peer is not null)
         {
             string? fingerprint = peer.Fingerprint;
-            // 71 is the 7 characters of `sha256:` plus 64 hex digits. Canonicalizing must return
+            // 71 is the 7 characters of `SHA256:` plus 64 hex digits. Normalizing must return
             // the input unchanged.
             if (fingerprint?.Length != 71 ||
-                !string.Equals(BlacklistKeys.Canonical(fingerprint), fingerprint, StringComparison.Ordinal))
+                !string.Equals(BlacklistKeys.Normalize(fingerprint), fingerprint, StringComparison.Ordinal))
                 throw new ArgumentException(
-                    "The peer fingerprint must use the canonical `sha256:` plus 64 lowercase-hex form.",
+                    "The peer fingerprint must use the canonical `SHA256:` plus 64 uppercase-hex form.",
                     nameof(peer));
             // A name must be 1 to 128 characters with no control characters.
             if (peer.Role is { } role && !Enum.IsDefined(role) ||

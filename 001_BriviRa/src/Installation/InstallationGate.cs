@@ -60,7 +60,7 @@ public sealed class InstallationGate
         // /srv/bp2 is accepted.
         if (Contains(_hostDirectory, _dataDirectory) || Contains(_dataDirectory, _hostDirectory))
             throw new InstallationStateException(
-                InstallationFailure.InvalidState,
+                InstallationFailure.InvalidLayout,
                 "Host and data recovery records must be independent.");
         _hostRecordPath = Path.Combine(_hostDirectory, HostRecordFileName);
         _dataRecordPath = Path.Combine(_dataDirectory, DataRecordFileName);
@@ -73,7 +73,7 @@ public sealed class InstallationGate
         // Any host record, whatever its phase, blocks a new setup.
         if (ReadHostCore(throwWhenMissing: false) is not null)
             throw new InstallationStateException(
-                InstallationFailure.AlreadyInstalled,
+                InstallationFailure.HostRecordAlreadyExists,
                 "This deployment is already installed or configuring.");
         // This is checked before the host record exists, so a non-empty data directory leaves no
         // trace behind.
@@ -99,7 +99,7 @@ public sealed class InstallationGate
         // was rewritten, and only CompleteSetup may finish that.
         if (RequireDataForHost(host).Phase == InstallationPhase.Installed)
             throw new InstallationStateException(
-                InstallationFailure.PhaseMismatch,
+                InstallationFailure.SetupIncomplete,
                 "Existing installed data must be opened, not resumed as setup.");
         // Resuming a Configuring setup writes nothing.
         return host.InstallationId;
@@ -166,7 +166,7 @@ public sealed class InstallationGate
                 // Without a host record the data directory must be empty, otherwise startup is
                 // Fatal with OrphanData.
                 EnsureUntouchedData();
-                return new InstallationStartupStatus(InstallationStartupMode.NeedsSetup);
+                return new InstallationStartupStatus(InstallationStartupMode.SetupRequired);
             }
             if (host.Phase == InstallationPhase.Installed)
             {
@@ -183,7 +183,7 @@ public sealed class InstallationGate
         }
         catch (InstallationStateException exception)
         {
-            return new InstallationStartupStatus(InstallationStartupMode.Fatal, exception.Code);
+            return new InstallationStartupStatus(InstallationStartupMode.RecoveryRequired, exception.Code);
         }
     }
 
@@ -236,12 +236,12 @@ public sealed class InstallationGate
         // PrepareNew stored.
         if (!string.Equals(host.DataDirectory, _dataDirectory, PathComparison))
             throw new InstallationStateException(
-                InstallationFailure.InstallationMismatch,
+                InstallationFailure.StorageMismatch,
                 "Host record names a different data directory.");
         // Setup flows reject Installed, and OpenExisting and GetStartupStatus handle that phase.
         if (host.Phase == InstallationPhase.Installed)
             throw new InstallationStateException(
-                InstallationFailure.HostRecordConflict,
+                InstallationFailure.AlreadyReady,
                 "Completed installation cannot resume setup.");
         return host;
     }
@@ -279,7 +279,7 @@ public sealed class InstallationGate
         // temporary write file also counts as protected content.
         if (DataTreeHasProtectedContent(_dataRecordPath))
             throw new InstallationStateException(
-                InstallationFailure.OrphanData,
+                InstallationFailure.StorageNotEmpty,
                 "Protected data exists beside the setup record.");
         return data;
     }
@@ -287,7 +287,7 @@ public sealed class InstallationGate
     private HostRecord? ReadHostCore(bool throwWhenMissing)
     {
         var host = ReadJson<HostRecord>(_hostRecordPath, throwWhenMissing,
-            InstallationFailure.HostRecordMissing, InstallationFailure.HostRecordInvalid,
+            InstallationFailure.MissingHostRecord, InstallationFailure.InvalidHostRecord,
             "Host installation record");
         // PhaseConverter already checks phase names. Here the version must be 1, the identity
         // non-empty and the data path absolute.
@@ -295,7 +295,7 @@ public sealed class InstallationGate
             (host.Version != RecordVersion || host.InstallationId == Guid.Empty ||
                 !Path.IsPathFullyQualified(host.DataDirectory)))
             throw new InstallationStateException(
-                InstallationFailure.HostRecordInvalid,
+                InstallationFailure.InvalidHostRecord,
                 "Host installation record is invalid.");
         return host;
     }
@@ -303,14 +303,14 @@ public sealed class InstallationGate
     private DataRecord? ReadDataCore(bool throwWhenMissing)
     {
         var data = ReadJson<DataRecord>(_dataRecordPath, throwWhenMissing,
-            InstallationFailure.DataRecordMissing, InstallationFailure.DataRecordInvalid,
+            InstallationFailure.MissingDataRecord, InstallationFailure.InvalidDataRecord,
             "Data installation record");
         // Preparing is valid only in the host record.
         if (data is not null &&
             (data.Version != RecordVersion || data.InstallationId == Guid.Empty ||
                 data.Phase is not (InstallationPhase.Configuring or InstallationPhase.Installed)))
             throw new InstallationStateException(
-                InstallationFailure.DataRecordInvalid,
+                InstallationFailure.InvalidDataRecord,
                 "Data installation record is invalid.");
         return data;
     }
@@ -326,7 +326,7 @@ public sealed class InstallationGate
     {
         if (host.InstallationId != data.InstallationId)
             throw new InstallationStateException(
-                InstallationFailure.InstallationMismatch,
+                InstallationFailure.StorageMismatch,
                 "Host and data records belong to different installations.");
     }
 
@@ -334,7 +334,7 @@ public sealed class InstallationGate
     {
         if (actual != expected)
             throw new InstallationStateException(
-                InstallationFailure.PhaseMismatch,
+                InstallationFailure.SetupIncomplete,
                 "Installation is in an unexpected phase.");
     }
 
@@ -350,7 +350,7 @@ public sealed class InstallationGate
             // Any validator failure except cancellation and out-of-memory is reported as
             // ImportStateInvalid, and the original exception is not attached.
             throw new InstallationStateException(
-                InstallationFailure.ImportStateInvalid,
+                InstallationFailure.StateValidationFailed,
                 "Import state does not match the installation identity.");
         }
     }
@@ -363,7 +363,7 @@ public sealed class InstallationGate
         EnsureDirectory(_dataDirectory);
         var lockPath = Path.Combine(_hostDirectory, LockFileName);
         // A directory or reparse point at the lock path is refused before it is opened.
-        _ = EnsureFileIfExists(lockPath, InstallationFailure.InvalidState, "Installation lock");
+        _ = EnsureFileIfExists(lockPath, InstallationFailure.InvalidLayout, "Installation lock");
         // FileShare.None keeps the lock for as long as the caller holds the returned stream.
         try { return OpenEntryFile(lockPath, FileMode.OpenOrCreate); }
         catch (IOException exception)
@@ -372,14 +372,14 @@ public sealed class InstallationGate
             // Only these low-word HResult codes count as a busy root, and every other I/O or
             // access failure falls through to RecordUnreadable.
             throw new InstallationStateException(
-                InstallationFailure.AlreadyInUse,
+                InstallationFailure.OperationBusy,
                 "Installation root is already in use.");
         }
         catch (Exception exception) when (
             exception is IOException or UnauthorizedAccessException)
         {
             throw new InstallationStateException(
-                InstallationFailure.RecordUnreadable,
+                InstallationFailure.StorageAccessFailed,
                 "Installation lock cannot be opened.");
         }
     }
@@ -389,7 +389,7 @@ public sealed class InstallationGate
     {
         if (DataTreeHasProtectedContent())
             throw new InstallationStateException(
-                InstallationFailure.OrphanData,
+                InstallationFailure.StorageNotEmpty,
                 "Protected data exists without its installation manifest.");
     }
 
@@ -407,7 +407,7 @@ public sealed class InstallationGate
             exception is IOException or UnauthorizedAccessException)
         {
             throw new InstallationStateException(
-                InstallationFailure.RecordUnreadable,
+                InstallationFailure.StorageAccessFailed,
                 "Protected data cannot be inspected.");
         }
     }
@@ -442,7 +442,7 @@ public sealed class InstallationGate
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             throw new InstallationStateException(
-                InstallationFailure.RecordUnreadable, label + " cannot be read.");
+                InstallationFailure.StorageAccessFailed, label + " cannot be read.");
         }
     }
 
@@ -451,7 +451,7 @@ public sealed class InstallationGate
         // This is checked before writing, so no record is stored that ReadJson would refuse.
         var bytes = JsonSerializer.SerializeToUtf8Bytes(value, Json);
         if (bytes.Length > MaxRecordBytes)
-            throw new InstallationStateException(InstallationFailure.InvalidState,
+            throw new InstallationStateException(InstallationFailure.InvalidLayout,
                 "Installation record is unexpectedly large.");
         // The temporary file sits beside its target with a unique name, so the final move stays
         // within one directory.
@@ -480,7 +480,7 @@ public sealed class InstallationGate
             exception is IOException or UnauthorizedAccessException)
         {
             throw new InstallationStateException(
-                InstallationFailure.RecordUnreadable,
+                InstallationFailure.StorageAccessFailed,
                 "Installation record cannot be written.");
         }
         finally
@@ -535,7 +535,7 @@ public sealed class InstallationGate
             exception is IOException or UnauthorizedAccessException)
         {
             throw new InstallationStateException(
-                InstallationFailure.RecordUnreadable, label + " cannot be inspected.");
+                InstallationFailure.StorageAccessFailed, label + " cannot be inspected.");
         }
     }
 
@@ -551,7 +551,7 @@ public sealed class InstallationGate
                 if ((File.GetAttributes(directory.FullName) &
                     (FileAttributes.Directory | FileAttributes.ReparsePoint)) != FileAttributes.Directory)
                 {
-                    throw new InstallationStateException(InstallationFailure.InvalidState,
+                    throw new InstallationStateException(InstallationFailure.InvalidLayout,
                         "Installation directory is not a directory.");
                 }
             }
@@ -560,7 +560,7 @@ public sealed class InstallationGate
             exception is IOException or UnauthorizedAccessException)
         {
             throw new InstallationStateException(
-                InstallationFailure.RecordUnreadable,
+                InstallationFailure.StorageAccessFailed,
                 "Installation directory cannot be inspected.");
         }
     }
@@ -575,13 +575,13 @@ public sealed class InstallationGate
         {
             if (!Path.IsPathFullyQualified(value))
                 throw new InstallationStateException(
-                    InstallationFailure.InvalidState,
+                    InstallationFailure.InvalidLayout,
                     "Installation root must be explicit.");
             return Path.TrimEndingDirectorySeparator(Path.GetFullPath(value));
         }
         catch (ArgumentException)
         {
-            throw new InstallationStateException(InstallationFailure.InvalidState,
+            throw new InstallationStateException(InstallationFailure.InvalidLayout,
                 "Invalid installation root.");
         }
     }

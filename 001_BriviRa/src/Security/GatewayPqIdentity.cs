@@ -13,6 +13,10 @@ public sealed partial class GatewayPqIdentity : IDisposable
         ?? throw new ObjectDisposedException(nameof(GatewayPqIdentity));
 
     private const int LengthBytes = 2;
+    /// <summary>
+    /// The marker that opens every vault record; the helper is given the record without it.
+    /// </summary>
+    private static ReadOnlySpan<byte> RecordMagic => "BPQI"u8;
     private byte[]? _record;
 
     private GatewayPqIdentity(byte[] record)

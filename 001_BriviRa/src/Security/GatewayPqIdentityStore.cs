@@ -7,6 +7,8 @@ namespace BriviRa.Security;
 /// <summary>Retains the local ML-DSA gateway identity inside the AEAD-wrapped vault.</summary>
 public sealed partial class GatewayPqIdentityStore
 {
+    /// <summary>The identity vault lies beside the configured database, under this suffix.</summary>
+    private const string IdentityFileSuffix = ".pq-identity";
     private readonly string _identityPath;
     private string sqliteLibrary;
     private string keyFile;
