@@ -1,12 +1,13 @@
 using BriviRa.Exchange;
 using System.Net;
 using System.Net.Sockets;
+using Gateway;
 
 internal sealed record GatewayExchangeSettings(string? SocketPath, int? TestHttpPort, string? AllowedPeerIp,
     string DatabaseFile, string SqliteLibrary, string TrustFile, int MaximumEnvelopeBytes, int MaximumBodyBytes,
     int MaximumLifetimeSeconds, int AllowedClockSkewSeconds, int UpstreamTimeoutSeconds, HttpRouteDefinition[] HttpRoutes,
     TcpRouteDefinition[] TcpRoutes, int MaximumConcurrentTunnels, int MaximumTunnelHandshakeBytes,
-    GatewayPullSettings? Pull = null, GatewayWanSettings? Wan = null)
+    GatewayPullSettings? Pull = null, WanSettings? Wan = null)
 {
     public static GatewayExchangeSettings Load(string path)
     {
@@ -73,8 +74,8 @@ internal sealed record GatewayExchangeSettings(string? SocketPath, int? TestHttp
             // WAN combined with a Unix socket must not reuse that socket path. The UDP endpoint
             // result is discarded, so only a throw matters here.
             if (loopbackHttp) throw new InvalidDataException("Нельзя совмещать внешний вход и тестовый HTTP-порт.");
-            wan.RequireSeparateSocket(settings.SocketPath);
-            wan.ReadUdpEndpoint();
+            wan.ValidateSocketPaths(settings.SocketPath);
+            wan.ToEndPoint();
         }
         return settings;
     }

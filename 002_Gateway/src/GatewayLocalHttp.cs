@@ -1,3 +1,4 @@
+using Gateway;
 using BriviRa.Administration;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -7,7 +8,7 @@ using Microsoft.Extensions.Hosting;
 
 sealed class GatewayLocalHttp : IDisposable
 {
-   public GatewayLocalHttp(string settingsSocket) => SocketPath = GatewayDirectService.CreateBridgePath(settingsSocket);
+   public GatewayLocalHttp(string settingsSocket) => SocketPath = GatewayDirectService.GetSocketPath(settingsSocket);
    public string SocketPath { get; }
    public WebApplicationBuilder CreateBuilder()
    {
@@ -28,5 +29,5 @@ sealed class GatewayLocalHttp : IDisposable
    /// <summary>
    /// Deletes the socket file; a later bind to the same path fails while it exists.
    /// </summary>
-   public void Dispose() => GatewayDirectService.DeleteBridgePath(SocketPath);
+   public void Dispose() => GatewayDirectService.DeleteSocketFile(SocketPath);
 }

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using BriviRa;
+using BriviRa.Gateway;
 using Gateway;
 
 internal sealed partial class GatewayOutboundService(
@@ -60,6 +61,56 @@ internal sealed partial class GatewayOutboundService(
         await linked.CancelAsync();
         await Task.WhenAll(tunnels);
         if (failure is not null) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw(); }
+    }
+
+    private static readonly byte[] Established = "HTTP/1.1 200 Connection established\r\n\r\n"u8.ToArray();
+    private static readonly byte[] Forbidden = "HTTP/1.1 403 Forbidden\r\nConnection: close\r\n\r\n"u8.ToArray();
+    private static readonly byte[] NotFound = "HTTP/1.1 404 Not Found\r\nConnection: close\r\n\r\n"u8.ToArray();
+    private static readonly byte[] Unavailable = "HTTP/1.1 503 Service Unavailable\r\nConnection: close\r\n\r\n"u8.ToArray();
+    private static readonly byte[] BadGateway = "HTTP/1.1 502 Bad Gateway\r\nConnection: close\r\n\r\n"u8.ToArray();
+
+    /// <summary>
+    /// One CONNECT client: the route named by its authority, the peer pinned to the route's or
+    /// the partner's current identity, and the 200 only once the peer has opened the route.
+    /// Errors before the 200 get an HTTP error status; recoverable errors end only this client.
+    /// </summary>
+    private async Task RunOne(TcpClient local, CancellationToken stopping)
+    {
+        using var client = local;
+        var stream = client.GetStream();
+        var established = false;
+        try
+        {
+            string authority;
+            using (var request = CancellationTokenSource.CreateLinkedTokenSource(stopping))
+            {
+                request.CancelAfter(timeout);
+                authority = await GatewayConnectRequest.ReadRequestHeadersAsync(stream, request.Token);
+            }
+            if (authority is null) { return; }
+            if (!settings.Routes.TryGetValue(authority, out var route)) { await WriteWithTimeout(stream, NotFound, stopping); return; }
+            using var outgoing = enterOutgoing(stopping);
+            if (outgoing is null) { await WriteWithTimeout(stream, Forbidden, stopping); return; }
+            using var identity = await openIdentity(outgoing.Token);
+            if (identity is null) { await WriteWithTimeout(stream, Unavailable, stopping); return; }
+            using var connecting = CancellationTokenSource.CreateLinkedTokenSource(identity.Token);
+            connecting.CancelAfter(timeout);
+            var expected = peerStates is null ? route.PeerIdentity : await peerStates.ResolveRouteOriginAsync(route, connecting.Token);
+            if (IsBlacklisted(expected)) { await WriteWithTimeout(stream, Forbidden, stopping); return; }
+            using var carrier = await GatewayOutboundTransport.ConnectAsync(route.Quic, route.Wss, route.Tcp, helper, timeout, connecting.Token);
+            await using var channel = await GatewayPqChannel.ConnectAsync(carrier.Socket, helper, exchangeSocket, identity.Identity, expected, false, connecting.Token);
+            identity.Identity.Dispose();
+            await GatewaySecureTunnel.OpenRouteAsync(channel.Stream, route.Route, connecting.Token);
+            await stream.WriteAsync(Established, connecting.Token);
+            established = true;
+            identity.NotifyAuthenticated();
+            await GatewaySecureTunnel.RunTunnelAsync(channel, client, timeout, identity.Token);
+            await carrier.CloseAsync(timeout, stopping);
+        }
+        catch (Exception exception) when (GatewaySecureTunnel.IsRecoverableError(exception))
+        {
+            if (!established) { await WriteWithTimeout(stream, BadGateway, stopping); }
+        }
     }
 
     /// <summary>

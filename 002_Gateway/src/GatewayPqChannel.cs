@@ -1,3 +1,4 @@
+using Gateway;
 using System.Buffers.Binary;
 using System.Diagnostics;
 using System.Net.Sockets;
@@ -118,7 +119,7 @@ internal sealed class GatewayPqChannel : IAsyncDisposable
     }
     public ValueTask DisposeAsync() => DisposeAsync(helper, lifetime, bridge, transport, path, carrier);
 
-    private static GatewayOutboundTransport.QuicPipeStream Start(string executable, params string[] arguments)
+    internal static GatewayOutboundTransport.QuicPipeStream Start(string executable, params string[] arguments)
     {
         var info = new ProcessStartInfo(executable)
         { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };

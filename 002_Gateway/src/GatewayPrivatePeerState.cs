@@ -99,7 +99,7 @@ internal sealed partial class GatewayPrivatePeerState : IDisposable
         return new GatewayPrivatePeerState(routes, identities.Values.ToArray());
     }
 
-    public async Task<string> ResolveRouteOriginAsync(OutboundRoute route, CancellationToken stopping)
+    public async Task<string> ResolveRouteOriginAsync(GatewayOutboundRoute route, CancellationToken stopping)
     {
         // Routes whose authority is not a configured partner keep their own identity unchanged.
         if (!_byAuthority.TryGetValue(route.Authority, out var peer))
@@ -171,6 +171,20 @@ internal sealed partial class GatewayPrivatePeerState : IDisposable
         }
 
         return discovered;
+    }
+
+    /// <summary>
+    /// Only the active identity of the partner's current signed state resolves, never while it is
+    /// paused, and it resolves to the trust entry of the partner's configured initial key.
+    /// </summary>
+    private static async Task<TrustEntry?> ResolveKnownAsync(
+        Peer peer, string keyId, string? requested, TrustRegistry trust,
+        CancellationToken stopping)
+    {
+        var status = await peer.GetStatusAsync(stopping);
+        return status.Phase != "paused" && GatewayPqRotationProtocol.ComputeKeyId(status.ActiveIdentity) == keyId
+            ? trust.Find2(peer.InitialKeyId)
+            : null;
     }
 
     public void Dispose()

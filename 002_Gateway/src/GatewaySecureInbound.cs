@@ -110,7 +110,7 @@ internal sealed class GatewaySecureInbound
 		var accepted=false;
 		// rejection is advanced before each check that may return or throw, so the finally
 		// journals the stage reached: a handshake failure is ProtocolFailure, a blacklisted key
-		// Revoked, an unknown route Unauthorized.
+		// Blocklisted, an unknown route Unauthorized.
 		var rejection=ConnectionRejectionReason.GatewayFailure;
 		try
 		{
@@ -127,12 +127,12 @@ internal sealed class GatewaySecureInbound
 				rejection=ConnectionRejectionReason.ProtocolFailure;
 				await using var channel=await GatewayPqChannel.ConnectAsync(wire,helper,exchangeSocket,identity.Identity,null,true,tunnelCancellation.Token);
 				identity.Identity.Dispose();
-				var publicKey=SpkiDecoder.ValidateSpki(channel.PeerIdentity);
+				var publicKey=SpkiDecoder.DecodeBase64Spki(channel.PeerIdentity);
 				// The format is "SHA256:" plus 64 uppercase hex digits, 71 characters in all, and
 				// blacklist entries must match it exactly.
 				var fingerprint="SHA256:"+Convert.ToHexString(SHA256.HashData(publicKey));
 				peer=new VerifiedConnectionPeer(fingerprint,ConnectionPeerRole.SecureClient,null,null);
-				rejection=ConnectionRejectionReason.Revoked;
+				rejection=ConnectionRejectionReason.Blocklisted;
 				if(blacklist.Contains(fingerprint))
 					return;
 				rejection=ConnectionRejectionReason.Unauthorized;
@@ -142,7 +142,7 @@ internal sealed class GatewaySecureInbound
 				var keyId=CompactJose.GetKeyId(publicKey);
 				var authenticated=peerStates is null
 					? trust.Find2(keyId,null)
-					: await peerStates.ResolveAsync(keyId,request,trust,tunnelCancellation.Token);
+					: await peerStates.ResolveRotatedKeyAsync(keyId,request,trust,tunnelCancellation.Token);
 				if(authenticated is null)
 				{
 					rejection=ConnectionRejectionReason.InsufficientRole;
@@ -162,7 +162,7 @@ internal sealed class GatewaySecureInbound
 				identity.NotifyAuthenticated();
 				// accepted becomes true only after this entry is written, so a failed write is
 				// journaled as a GatewayFailure rejection.
-				journal.Append(observedAt,source,ConnectionOutcome.Accepted,null,peer,ApplicationProtocol,null);
+				journal.Append(observedAt,source,ConnectionOutcome.Allowed,null,peer,ApplicationProtocol,null);
 				accepted=true;
 				tunnelCancellation.CancelAfter(Timeout.InfiniteTimeSpan);
 				await GatewaySecureTunnel.RunTunnelAsync(
@@ -188,8 +188,8 @@ internal sealed class GatewaySecureInbound
 				{
 					// The protocol is recorded only once the peer key is known.
 					journal?.Append(observedAt,source,
-						rejection==ConnectionRejectionReason.Revoked
-						?ConnectionOutcome.Revoked
+						rejection==ConnectionRejectionReason.Blocklisted
+						?ConnectionOutcome.Blocked
 						:ConnectionOutcome.Rejected,
 						rejection,peer,peer is not null?ApplicationProtocol:null,null);
 				}catch(Exception exception) when(GatewaySecureTunnel.IsRecoverableError(exception)){}

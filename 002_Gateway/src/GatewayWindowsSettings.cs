@@ -1,3 +1,5 @@
+using BriviRa;
+
 internal sealed record GatewayWindowsSettings(string WssAddress, string CertificateFile, string PrivateKeyFile,
     string? LearningAddress = null, string? LearningCaFile = null)
 {

@@ -36,7 +36,7 @@ public class Program
         bool standaloneLoopback = socket is not null && settings.HttpRoutes.Length == 0 && settings.Wan is null && settings.Pull is null && settings.TcpRoutes is [{ UpstreamHost: "127.0.0.1" or "::1" }];
         if (!standaloneLoopback) { throw new InvalidDataException("An absolute socketPath and exactly one loopback TCP route are required."); }
         string? windowsOverridePath = OperatingSystem.IsWindows() ? TryGetOptionalAbsolutePath("BRIVIRA_WINDOWS_CONFIG") : null;
-        var autonomousConfig = windowsOverridePath is null ? null : GatewayWindowsSettings.Parse(windowsOverridePath);
+        var autonomousConfig = windowsOverridePath is null ? null : Gateway.GatewayWindowsSettings.Parse(windowsOverridePath);
         string? directOverridePath = TryGetOptionalAbsolutePath("BRIVIRA_DIRECT_CONFIG");
         var directConfig = directOverridePath is null ? null : DirectConfig.LoadSettings(directOverridePath);
         // Helper precedence runs from the environment variable to the direct configuration to the
@@ -137,14 +137,14 @@ public class Program
             else
             {
                 var status = state.Gate.GetStartupStatus(InitializeInstallation);
-                if (status.Mode == InstallationStartupMode.RequiresRecovery) { throw new InstallationStateException(status.Failure ?? InstallationFailure.VerificationFailed, "The installation requires recovery or explicit post-quantum identity initialization."); }
+                if (status.Mode == InstallationStartupMode.RecoveryRequired) { throw new InstallationStateException(status.Failure ?? InstallationFailure.StateValidationFailed, "The installation requires recovery or explicit post-quantum identity initialization."); }
                 if (status.Mode != InstallationStartupMode.Ready)
                 {
                     Guid? setupId = null;
-                    // AlreadyInitialized means another run finished setup first. setupId stays
+                    // AlreadyReady means another run finished setup first. setupId stays
                     // null, and CompleteSetup still validates the result.
-                    try { setupId = status.Mode == InstallationStartupMode.New ? state.Gate.PrepareNew() : state.Gate.ResumeSetup(); }
-                    catch (InstallationStateException exception) when (exception.Code == InstallationFailure.AlreadyInitialized) { }
+                    try { setupId = status.Mode == InstallationStartupMode.SetupRequired ? state.Gate.PrepareNew() : state.Gate.ResumeSetup(); }
+                    catch (InstallationStateException exception) when (exception.Code == InstallationFailure.AlreadyReady) { }
                     if (setupId is { } id)
                     {
                         // The identity exists before the replay store is created. The using block
@@ -207,7 +207,7 @@ public class Program
         }
         BlacklistStore migratedBlacklist = BlacklistStore.OpenExistingExternal(settings.DatabaseFile, settings.SqliteLibrary);
         LearningStore learning = migratedBlacklist.OpenLearningStore(readyId);
-        var fingerprints = new FingerprintStore(installationDirectory);
+        var fingerprints = new BriviRa.Gateway.GatewayPeerStore(installationDirectory);
         if (args[0] == "learning")
         {
             if (args[1] is "fingerprints" or "compare")
@@ -215,7 +215,7 @@ public class Program
                 using var identityTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(settings.UpstreamTimeoutSeconds));
                 using var active = await GetKeyRotationAsync(identityTimeout.Token, true) ?? throw new InvalidOperationException("Gateway key rotation is paused.");
                 var local = await GatewayPqChannel.ReadPublicIdentityAsync(helper, active.Identity, identityTimeout.Token);
-                Console.WriteLine(args is ["learning", "compare", var peerReport] ? fingerprints.Compare(local, ReadFingerprintReport(peerReport)) : fingerprints.SerializeReport(local));
+                Console.WriteLine(args is ["learning", "compare", var peerReport] ? fingerprints.Compare(local, ReadFingerprintReport(peerReport)) : fingerprints.Report(local));
                 return 0;
             }
             LearningStatus learningStatus = args[1] == "disable" ? learning.Disable() : learning.ReadStatus();
@@ -240,7 +240,7 @@ public class Program
         using var privatePeerState = privatePeerStatePath is null ? null : GatewayPrivatePeerState.Load(privatePeerStatePath, Path.Combine(installationDirectory, "data"), helper);
         var tunnel = new GatewaySecureInbound(routes, exchangeHosts, migratedBlacklist, GetCheckedKeyRotationAsync, helper, socket!, state.OpenJournal, transactionTimeout, settings.MaximumConcurrentTunnels, directions.CreateIncomingLink, privatePeerState);
         string? outboundPath = TryGetOptionalAbsolutePath("BRIVIRA_OUTBOUND_CONFIG");
-        var outbound = outboundPath is null ? null : new GatewayOutboundService(GatewayOutboundSettings.Parse(outboundPath), socket!, GetCheckedKeyRotationAsync, migratedBlacklist, settings.MaximumConcurrentTunnels, transactionTimeout, helper, directions.CreateOutgoingLink, privatePeerState);
+        var outbound = outboundPath is null ? null : new GatewayOutboundService(BriviRa.Gateway.GatewayOutboundSettings.Load(outboundPath), socket!, GetCheckedKeyRotationAsync, migratedBlacklist, settings.MaximumConcurrentTunnels, transactionTimeout, helper, directions.CreateOutgoingLink, privatePeerState);
         using var controlHost = new SocketWebHost(socket!);
         WebApplicationBuilder builder = controlHost.CreateWebApplicationBuilder();
         builder.Logging.ClearProviders();

@@ -3,6 +3,8 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using BriviRa.Exchange;
+using BriviRa.Gateway;
+using GatewayTrustEntry = global::Gateway.TrustEntry;
 
 namespace BriviRa;
 

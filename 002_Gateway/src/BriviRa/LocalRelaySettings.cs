@@ -2,6 +2,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using BriviRa.Exchange;
+using BriviRa.Gateway;
 
 namespace BriviRa;
 

@@ -8,6 +8,8 @@ internal static partial class SpkiDecoder
 {
 	private const int Value = 2_592;
 	internal const int MaxEncodedLength = 2_624;
+	// The same marker that GatewayPeerIdentity requires before the DER SubjectPublicKeyInfo.
+	private static ReadOnlySpan<byte> Magic => "BPI3"u8;
 	internal static byte[] DecodeBase64Spki(string value)
 	{
 		if (value == null || value.Length <= 0 || value.Length > 3_500) throw new CryptographicException(StringTable.Text71());

@@ -17,10 +17,10 @@ internal sealed record GatewayOutboundSettings(
         var routes = new Dictionary<string, GatewayOutboundRoute>(StringComparer.Ordinal);
         foreach (var route in configuration.Routes)
         {
-            if (route == null || !GatewayConnectRequest.TryNormalizeAuthority(
+            if (route == null || !GatewayConnectRequest.TryParseAuthority(
                     route.Authority, out var authority))
                 throw new InvalidDataException("Для исходящего маршрута требуется точный адрес CONNECT.");
-            GatewaySecureTunnel.RequireRoute(route.Route);
+            GatewaySecureTunnel.ValidateRouteName(route.Route);
             var quic = ReadEndpoint(
                 route.Quic, "quic", "");
             var wss = ReadEndpoint(
@@ -63,7 +63,7 @@ internal sealed record GatewayOutboundSettings(
             ? value[prefix.Length..]
             : value[prefix.Length..pathStart];
         if (path != routePath && (routePath != "" || path != "/") ||
-            !GatewayConnectRequest.TryNormalizeAuthority(authority, out var normalized))
+            !GatewayConnectRequest.TryParseAuthority(authority, out var normalized))
             throw new InvalidDataException("Недопустимый адрес транспорта исходящего маршрута.");
         // The Uri is rebuilt from the normalized authority and the expected path, not from the
         // input text.

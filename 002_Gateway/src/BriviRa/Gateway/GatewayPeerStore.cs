@@ -209,7 +209,7 @@ internal sealed class GatewayPeerStore
             binding.Endpoint.Any(char.IsControl) ||
             binding.Route is not { Length: > 0 and <= 512 })
             throw new InvalidDataException("Недопустимая привязка изученного шлюза.");
-        GatewaySecureTunnel.RequireRoute(binding.Route);
+        GatewaySecureTunnel.ValidateRouteName(binding.Route);
     }
     private static string Fingerprint(string signingSpki)
     {

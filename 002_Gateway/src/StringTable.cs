@@ -1,0 +1,97 @@
+// Stand-in for the gateway's string table, which is not part of this source. The real table
+// hides its strings from a reader; this one decodes nothing and holds no encoded data. Every
+// member returns its own name, except where a format, a protocol or other code fixes the value:
+// those return the value that the code spells in plain at the twin or peer of the call.
+namespace App.Strings;
+
+internal static class StringTable
+{
+    public static string Text0() => "{0}:{1}";
+    public static string Text15() => "[";
+    public static string Text16() => "]";
+    public static string Text20() => nameof(Text20);
+    public static string Text27() => nameof(Text27);
+    public static string Text28() => nameof(Text28);
+    public static string Text29() => nameof(Text29);
+    public static string Text30() => nameof(Text30);
+    public static string Text31() => nameof(Text31);
+    public static string Text37() => ".";
+    public static string Text38() => "N";
+    public static string Text39() => ".tmp";
+    public static string Text52() => "SHA256:";
+    public static string Text64() => "://";
+    public static string Text66() => "/";
+    public static string Text68() => nameof(Text68);
+    public static string Text69() => nameof(Text69);
+    public static string Text70() => nameof(Text70);
+    public static string Text71() => nameof(Text71);
+    public static string Text72() => nameof(Text72);
+    public static string Text73() => nameof(Text73);
+    public static string Text74() => "2.16.840.1.101.3.4.3.19";
+    public static string Text75() => nameof(Text75);
+    public static string Text76() => nameof(Text76);
+    public static string Text77() => "gateway-known-peers-v3";
+    public static string Text78() => nameof(Text78);
+    public static string Text79() => nameof(Text79);
+    public static string Text80() => nameof(Text80);
+    public static string Text81() => nameof(Text81);
+    public static string Text87() => "*.json";
+    public static string Text88() => nameof(Text88);
+    public static string Text89() => nameof(Text89);
+    public static string Text90() => nameof(Text90);
+    public static string Text91() => nameof(Text91);
+    public static string Text92() => nameof(Text92);
+    public static string Text93() => nameof(Text93);
+    public static string Text94() => ".json";
+    public static string Text95() => "incoming";
+    public static string Text96() => "outgoing";
+    public static string Text97() => nameof(Text97);
+    public static string Text98() => "0123456789ABCDEF";
+    public static string Text99() => nameof(Text99);
+    public static string Text109() => nameof(Text109);
+    public static string Text114() => "standby";
+    public static string Text120() => nameof(Text120);
+    public static string Text121() => nameof(Text121);
+    public static string Text122() => nameof(Text122);
+    public static string Text123() => nameof(Text123);
+    public static string Text124() => nameof(Text124);
+    public static string Text125() => nameof(Text125);
+    public static string Text126() => nameof(Text126);
+    public static string Text127() => nameof(Text127);
+    public static string Text128() => nameof(Text128);
+    public static string Text129() => nameof(Text129);
+    public static string Text130() => nameof(Text130);
+    public static string Text131() => "https://";
+    public static string Text132() => "/brivira/v1/key-state";
+    public static string Text133() => nameof(Text133);
+    public static string Text134() => nameof(Text134);
+    public static string Text135() => nameof(Text135);
+    public static string Text136() => nameof(Text136);
+    public static string Text137() => "-journal";
+    public static string Text138() => "-wal";
+    public static string Text139() => "-shm";
+    public static string Text140() => nameof(Text140);
+    public static string Text141() => nameof(Text141);
+    public static string Text142() => nameof(Text142);
+    public static string Text143() => nameof(Text143);
+    public static string Text144() => nameof(Text144);
+    public static string Text145() => "card";
+    public static string Text146() => "data";
+    public static string Text147() => "journal";
+    public static string Text148() => ".provision.lock";
+    public static string Text149() => nameof(Text149);
+    public static string Text150() => nameof(Text150);
+    public static string Text151() => nameof(Text151);
+    public static string Text152() => nameof(Text152);
+    public static string Text153() => nameof(Text153);
+    public static string Text154() => nameof(Text154);
+    public static string Text155() => nameof(Text155);
+    public static string Text156() => nameof(Text156);
+    public static string Text173() => nameof(Text173);
+    public static string Text174() => nameof(Text174);
+    public static string Text175() => nameof(Text175);
+    public static string Text176() => nameof(Text176);
+    public static string Text177() => nameof(Text177);
+    public static string Text178() => nameof(Text178);
+    public static string Text183() => nameof(Text183);
+}
