@@ -24,9 +24,23 @@ internal static class Program
     private static readonly byte[] Magic = "BPI3"u8.ToArray();
     private static readonly byte[] Transcript = "brivira-gateway-pq stand-in auth v1"u8.ToArray();
 
-    // Owning handles, so that disposing the stream really closes the pipe the gateway reads.
-    private static readonly Stream Input = new FileStream(new SafeFileHandle(0, true), FileAccess.Read, 0);
-    private static readonly Stream Output = new FileStream(new SafeFileHandle(1, true), FileAccess.Write, 0);
+    private static readonly Stream Input = new FileStream(new SafeFileHandle(0, false), FileAccess.Read, 0);
+    private static readonly Stream Output = new FileStream(new SafeFileHandle(1, false), FileAccess.Write, 0);
+
+    [System.Runtime.InteropServices.DllImport("libc")]
+    private static extern int close(int descriptor);
+
+    /// <summary>
+    /// Ends standard output for the gateway. The runtime keeps duplicates of the standard
+    /// descriptors, so every descriptor of this process on the same pipe is closed.
+    /// </summary>
+    private static void CloseOutput()
+    {
+        Output.Flush();
+        var pipe = new FileInfo("/proc/self/fd/1").LinkTarget;
+        foreach (var descriptor in Directory.GetFiles("/proc/self/fd"))
+            if (new FileInfo(descriptor).LinkTarget == pipe) close(int.Parse(Path.GetFileName(descriptor)));
+    }
 
     private static async Task<int> Main(string[] args)
     {
@@ -181,7 +195,7 @@ internal static class Program
         Output.Write([0]);
         await Task.WhenAll(
             RelayAsync(Input, tls, async () => { await tls.ShutdownAsync(); client.Client.Shutdown(SocketShutdown.Send); }),
-            RelayAsync(tls, Output, () => { Output.Dispose(); return Task.CompletedTask; }));
+            RelayAsync(tls, Output, () => { CloseOutput(); return Task.CompletedTask; }));
         return 0;
     }
 
@@ -233,14 +247,21 @@ internal static class Program
             var type = new byte[1];
             while (await channel.ReadAsync(type) == 1 && type[0] == DataFrame)
                 await Output.WriteAsync(await ReadFrameAsync(channel));
-            if (type[0] != CloseFrame) return;
+            if (type[0] != CloseFrame)
+            {
+                CloseOutput();
+                return;
+            }
             closed = true;
             Console.Error.WriteLine("BRIVIRA_TLS_CLOSE_NOTIFY");
-            Output.Dispose();
+            CloseOutput();
         });
-        await Task.WhenAll(sending, receiving);
+        // A carrier that ends without the peer's close is a truncation: stop at once, unclean.
+        await receiving;
+        if (!closed) return 1;
+        await sending;
         socket.Shutdown(SocketShutdown.Both);
-        return closed ? 0 : 1;
+        return 0;
     }
 
     private static async Task WriteFrameAsync(Stream stream, byte[] body, byte? type = null)

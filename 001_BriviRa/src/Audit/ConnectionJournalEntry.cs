@@ -6,7 +6,7 @@ namespace BriviRa.Audit;
 public sealed record ConnectionJournalEntry(
 	Guid Id,
 	DateTimeOffset OccurredAtUtc,
-	string DirectIp,
+	string? DirectIp,
 	string? ForwardedIp,
 	ConnectionOutcome Outcome,
 	ConnectionRejectionReason? RejectionReason,
