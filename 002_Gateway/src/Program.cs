@@ -252,7 +252,7 @@ public class Program
         exchange.MapGet("/brivira/v1/tunnel", context => tunnel.RunAsync(context, exchange.Lifetime.ApplicationStopping));
         // The key-state response must not be cached, because each request can advance the signing
         // key.
-        if (rotation is not null) { exchange.MapGet("/brivira/v1/key-state", (HttpContext context) => GetRotationStatusResult(context, rotation)); }
+        if (rotation is not null) { exchange.MapGet("/brivira/v1/key-state", (Func<HttpContext, Task<IResult>>)(context => GetRotationStatusResult(context, rotation))); }
         WebApplication controlService = directions.BuildControlApp(controlSocket);
         try
         {
