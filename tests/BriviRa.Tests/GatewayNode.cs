@@ -95,14 +95,14 @@ internal sealed class GatewayNode : IAsyncDisposable
         });
     }
 
-    /// <summary>The CONNECT proxy: each route (authority, transports) to the peer's echo route.</summary>
-    public void ConfigureOutbound(string peerIdentity, params (string Authority, string? Quic, string? Wss, string? Tcp)[] routes)
+    /// <summary>The CONNECT proxy: each route (authority, transports, pinned peer) to the peer's echo route.</summary>
+    public void ConfigureOutbound(params (string Authority, string? Quic, string? Wss, string? Tcp, string Peer)[] routes)
     {
         ProxyPort = FreePort();
         Environment["BRIVIRA_OUTBOUND_CONFIG"] = WriteJson("outbound.json", new
         {
             listenPort = ProxyPort,
-            routes = routes.Select(route => new { authority = route.Authority, route = "echo", quic = route.Quic, wss = route.Wss, tcp = route.Tcp, peerIdentity }),
+            routes = routes.Select(route => new { authority = route.Authority, route = "echo", quic = route.Quic, wss = route.Wss, tcp = route.Tcp, peerIdentity = route.Peer }),
         });
     }
 
