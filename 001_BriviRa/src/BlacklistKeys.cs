@@ -56,7 +56,8 @@ internal static partial class BlacklistKeys
             throw new FormatException("Файл не в кодировке UTF-8.");
         }
         var lines = text.Split('\n');
-        if (lines.Length > MaxLines)
+        // A final newline ends the last line rather than starting another.
+        if (lines.Length - (text.EndsWith('\n') ? 1 : 0) > MaxLines)
         {
             throw new FormatException("Файл длиннее 4096 строк.");
         }

@@ -123,7 +123,7 @@ internal static class GatewayControlHost
         }
     }
 
-    private static async ValueTask<Stream> ConnectUnixSocketAsync(string path, CancellationToken cancellation)
+    internal static async ValueTask<Stream> ConnectUnixSocketAsync(string path, CancellationToken cancellation)
     {
         var socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
         try

@@ -202,20 +202,7 @@ internal static class GatewayDirectService
             UseProxy = false,
             AllowAutoRedirect = false,
             UseCookies = false,
-            ConnectCallback = async (_, token) =>
-            {
-                var socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
-                try
-                {
-                    await socket.ConnectAsync(new UnixDomainSocketEndPoint(exchangeSocket), token);
-                    return new NetworkStream(socket, ownsSocket: true);
-                }
-                catch
-                {
-                    socket.Dispose();
-                    throw;
-                }
-            }
+            ConnectCallback = (_, token) => GatewayControlHost.ConnectUnixSocketAsync(exchangeSocket, token)
         });
         var transformer = new ForwardedFor();
         app.Run(async context =>
