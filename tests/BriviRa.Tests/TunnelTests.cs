@@ -47,6 +47,20 @@ public sealed class TunnelTests
     }
 
     [TestMethod]
+    public async Task ServeFailsWhenAListenerCannotBind()
+    {
+        var node = new GatewayNode(7000);
+        await node.InitAsync();
+        node.ConfigureDirect();
+        using var taken = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, node.WssPort);
+        taken.Start();
+        var (code, output, error) = await node.RunAsync("serve");
+        Assert.AreEqual(1, code);
+        Assert.DoesNotContain("BRIVIRA_GATEWAY_READY", output);
+        StringAssert.StartsWith(error, "BRIVIRA_GATEWAY_FAILED type=IOException");
+    }
+
+    [TestMethod]
     public async Task OutboundRefusesUnknownAuthoritiesAClosedDirectionAndAnotherIdentity()
     {
         using var echo = new EchoServer();
