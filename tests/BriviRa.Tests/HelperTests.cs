@@ -36,16 +36,23 @@ public sealed class HelperTests
         }
     }
 
-    [TestMethod]
-    public async Task ChannelsAuthenticateEachOtherAndCarryBytes()
+    /// <summary>Both ends over a WebSocket pair; the client pins the server, or itself when wrongPin.</summary>
+    private static async Task<(Task<GatewayPqChannel> Server, Task<GatewayPqChannel> Client, string ClientPublic)> ConnectPairAsync(bool wrongPin)
     {
-        var folder = TestPaths.PrivateDirectory();
+        var exchange = Path.Combine(TestPaths.PrivateDirectory(), "exchange.sock");
         var (serverIdentity, serverPublic) = await NewIdentityAsync();
         var (clientIdentity, clientPublic) = await NewIdentityAsync();
         var (serverSocket, clientSocket) = await TestPaths.WebSocketPairAsync();
-        var exchange = Path.Combine(folder, "exchange.sock");
-        var serverTask = GatewayPqChannel.ConnectAsync(serverSocket, TestPaths.Helper, exchange, serverIdentity, null, true, default);
-        await using var client = await GatewayPqChannel.ConnectAsync(clientSocket, TestPaths.Helper, exchange, clientIdentity, serverPublic, false, default);
+        return (GatewayPqChannel.ConnectAsync(serverSocket, TestPaths.Helper, exchange, serverIdentity, null, true, default),
+            GatewayPqChannel.ConnectAsync(clientSocket, TestPaths.Helper, exchange, clientIdentity, wrongPin ? clientPublic : serverPublic, false, default),
+            clientPublic);
+    }
+
+    [TestMethod]
+    public async Task ChannelsAuthenticateEachOtherAndCarryBytes()
+    {
+        var (serverTask, clientTask, clientPublic) = await ConnectPairAsync(wrongPin: false);
+        await using var client = await clientTask;
         await using var server = await serverTask;
         Assert.AreEqual(clientPublic, server.PeerIdentity);
         await client.Stream.WriteAsync("ping"u8.ToArray());
@@ -57,14 +64,8 @@ public sealed class HelperTests
     [TestMethod]
     public async Task AWrongPinnedIdentityIsRefused()
     {
-        var folder = TestPaths.PrivateDirectory();
-        var (serverIdentity, _) = await NewIdentityAsync();
-        var (clientIdentity, clientPublic) = await NewIdentityAsync();
-        var (serverSocket, clientSocket) = await TestPaths.WebSocketPairAsync();
-        var exchange = Path.Combine(folder, "exchange.sock");
-        var serverTask = GatewayPqChannel.ConnectAsync(serverSocket, TestPaths.Helper, exchange, serverIdentity, null, true, default);
-        await Assert.ThrowsExactlyAsync<AuthenticationException>(() =>
-            GatewayPqChannel.ConnectAsync(clientSocket, TestPaths.Helper, exchange, clientIdentity, clientPublic, false, default));
+        var (serverTask, clientTask, _) = await ConnectPairAsync(wrongPin: true);
+        await Assert.ThrowsExactlyAsync<AuthenticationException>(() => clientTask);
         try { await (await serverTask).DisposeAsync(); } catch (Exception) { }
     }
 }
