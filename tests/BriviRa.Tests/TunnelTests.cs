@@ -58,6 +58,12 @@ public sealed class TunnelTests
         Assert.AreEqual(1, code);
         Assert.DoesNotContain("BRIVIRA_GATEWAY_READY", output);
         StringAssert.StartsWith(error, "BRIVIRA_GATEWAY_FAILED type=IOException");
+        taken.Stop();
+        File.Delete(Path.Combine(node.State, "cert.pem"));
+        (code, output, error) = await node.RunAsync("serve");
+        Assert.AreEqual(1, code);
+        Assert.DoesNotContain("BRIVIRA_GATEWAY_READY", output);
+        StringAssert.StartsWith(error, "BRIVIRA_GATEWAY_FAILED type=");
     }
 
     [TestMethod]

@@ -50,12 +50,13 @@ internal static class GatewayDirectService
         Socket? bridge = null;
         string? bridgePath = null;
         GatewayOutboundTransport.QuicPipeStream? quicHelper = null;
+        X509Certificate2? certificate = null;
         var loops = new List<Task>();
         try
         {
-            using var certificate = X509Certificate2.CreateFromPemFile(certificateFile, keyFile);
             try
             {
+                certificate = X509Certificate2.CreateFromPemFile(certificateFile, keyFile);
                 if (wss is not null)
                 {
                     forwarder = BuildForwarder(wss, certificate, exchangeSocket, publishKeyState, maximumConcurrentTunnels);
@@ -107,6 +108,7 @@ internal static class GatewayDirectService
                 await forwarder.StopAsync(CancellationToken.None);
                 await forwarder.DisposeAsync();
             }
+            certificate?.Dispose();
         }
     }
 
@@ -166,7 +168,7 @@ internal static class GatewayDirectService
                 handshake.CancelAfter(timeout);
                 var length = new byte[2];
                 await stream.ReadExactlyAsync(length, handshake.Token);
-                var address = new byte[Math.Min(BinaryPrimitives.ReadUInt16BigEndian(length), (ushort)64)];
+                var address = new byte[BinaryPrimitives.ReadUInt16BigEndian(length)];
                 await stream.ReadExactlyAsync(address, handshake.Token);
                 if (!IPAddress.TryParse(Encoding.ASCII.GetString(address), out remote))
                     throw new InvalidDataException("The helper sent an invalid client address.");
