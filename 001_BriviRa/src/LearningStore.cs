@@ -372,7 +372,7 @@ public sealed partial class LearningStore
         return new LearningStatus(
             ReadTimestamp(statement, 0),
             ReadTimestamp(statement, 1),
-            statement.ReadInteger(2) == 1L);
+            statement.ReadInteger(2) == 0L);
     }
 
     /// <summary>

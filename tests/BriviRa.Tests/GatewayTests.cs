@@ -105,6 +105,14 @@ public sealed class GatewayCommandTests
         await node.InitAsync();
         Assert.AreEqual("BRIVIRA_LEARNING_DISABLED", (await node.RunAsync("learning", "status")).Output.Trim());
         Assert.AreEqual("BRIVIRA_LEARNING_DISABLED", (await node.RunAsync("learning", "disable")).Output.Trim());
+        // A window opened by the host program: its learning_state row, not revoked.
+        BlacklistStore.OpenExistingExternal(node.Database, TestPaths.Sqlite);
+        using (var database = Database.Open(node.Database, false))
+            database.Execute("CREATE TABLE learning_state (id INTEGER PRIMARY KEY, enabled_at_utc_ticks INTEGER, expires_at_utc_ticks INTEGER, revoked INTEGER NOT NULL); " +
+                $"INSERT INTO learning_state VALUES (1, {DateTimeOffset.UtcNow.UtcTicks}, {DateTimeOffset.UtcNow.AddHours(1).UtcTicks}, 0);");
+        StringAssert.StartsWith((await node.RunAsync("learning", "status")).Output, "BRIVIRA_LEARNING_ACTIVE expires=");
+        Assert.AreEqual("BRIVIRA_LEARNING_DISABLED", (await node.RunAsync("learning", "disable")).Output.Trim());
+        Assert.AreEqual("BRIVIRA_LEARNING_DISABLED", (await node.RunAsync("learning", "status")).Output.Trim());
     }
 
     [TestMethod]
