@@ -29,7 +29,7 @@ public sealed class TransferLimitStore
         using var database = Database.Open(databasePath, false);
         database.Execute("BEGIN IMMEDIATE;");
         ExchangeReplayStore.RequireInstallationId(database, installationId);
-        using (var row = database.Prepare("SELECT EXISTS(SELECT 1 FROM transfer_limits WHERE id = 1);"))
+        using (var row = database.Prepare("SELECT 1 FROM sqlite_schema WHERE type = 'table' AND name = 'transfer_limits';"))
         {
             if (!row.Step())
                 return (null, null);
