@@ -106,7 +106,7 @@ public sealed partial class DailyConnectionJournal
             outcome == ConnectionOutcome.UnknownPeer !=
             (reason == ConnectionRejectionReason.UnknownCertificate))
             throw new ArgumentException("The connection outcome and rejection reason are inconsistent.");
-        // Accepted needs a peer with a role, UnknownPeer needs a peer, and MissingCertificate must
+        // Allowed needs a peer with a role, UnknownPeer needs a peer, and MissingCertificate must
         // have none.
         if (outcome == ConnectionOutcome.Allowed && peer?.Role is null ||
             !((outcome != ConnectionOutcome.UnknownPeer || peer is not null) &&

@@ -152,19 +152,19 @@ public sealed class InstallationGate
     public InstallationStartupStatus GetStartupStatus(Action<string, Guid> validateState)
     {
         if (validateState is null) throw new ArgumentNullException(nameof(validateState));
-        // Only InstallationStateException becomes Fatal, while cancellation and other exceptions
+        // Only InstallationStateException becomes RecoveryRequired, while cancellation and other exceptions
         // propagate. No lock is taken and nothing is written here.
         try
         {
             // Directories are checked but never created, and a missing one is reported as
-            // RecordUnreadable.
+            // StorageAccessFailed.
             EnsureDirectory(_hostDirectory);
             var host = ReadHostCore(throwWhenMissing: false);
             EnsureDirectory(_dataDirectory);
             if (host is null)
             {
                 // Without a host record the data directory must be empty, otherwise startup is
-                // Fatal with OrphanData.
+                // RecoveryRequired with StorageNotEmpty.
                 EnsureUntouchedData();
                 return new InstallationStartupStatus(InstallationStartupMode.SetupRequired);
             }
@@ -198,7 +198,7 @@ public sealed class InstallationGate
         // throwWhenMissing: true rules out a null result.
         var host = ReadHostCore(throwWhenMissing: true)!;
         RequirePhase(host.Phase, InstallationPhase.Configuring);
-        // Data already made Installed by an interrupted completion fails here with PhaseMismatch.
+        // Data already made Installed by an interrupted completion fails here with SetupIncomplete.
         RequirePhase(RequireDataForHost(host).Phase, InstallationPhase.Configuring);
         return host.InstallationId;
     }
@@ -348,7 +348,7 @@ public sealed class InstallationGate
             exception is not OperationCanceledException and not OutOfMemoryException)
         {
             // Any validator failure except cancellation and out-of-memory is reported as
-            // ImportStateInvalid, and the original exception is not attached.
+            // StateValidationFailed, and the original exception is not attached.
             throw new InstallationStateException(
                 InstallationFailure.StateValidationFailed,
                 "Import state does not match the installation identity.");
@@ -370,7 +370,7 @@ public sealed class InstallationGate
             when ((exception.HResult & 0xFFFF) is 11 or 32 or 33 or 35)
         {
             // Only these low-word HResult codes count as a busy root, and every other I/O or
-            // access failure falls through to RecordUnreadable.
+            // access failure falls through to StorageAccessFailed.
             throw new InstallationStateException(
                 InstallationFailure.OperationBusy,
                 "Installation root is already in use.");
@@ -471,7 +471,7 @@ public sealed class InstallationGate
                 stream.Flush(flushToDisk: true);
             }
             // Without replace the move fails when the target exists, which surfaces as
-            // RecordUnreadable.
+            // StorageAccessFailed.
             File.Move(temporary, path, replace);
             // After the move the temporary name is gone, so cleanup is skipped.
             pending = false;
@@ -515,7 +515,7 @@ public sealed class InstallationGate
     /// <summary>
     /// Returns true for an existing plain file and false only when the file is absent. A directory
     /// or reparse point throws with the caller's code, and a missing parent becomes
-    /// RecordUnreadable.
+    /// StorageAccessFailed.
     /// </summary>
     private static bool EnsureFileIfExists(
         string path, InstallationFailure symlink, string label)
@@ -544,8 +544,8 @@ public sealed class InstallationGate
         try
         {
             // Every ancestor up to the root must be a plain directory. A symbolic link anywhere
-            // along /srv/bp/data fails with InvalidState, and a missing directory fails with
-            // RecordUnreadable.
+            // along /srv/bp/data fails with InvalidLayout, and a missing directory fails with
+            // StorageAccessFailed.
             for (var directory = new DirectoryInfo(path); directory is not null; directory = directory.Parent)
             {
                 if ((File.GetAttributes(directory.FullName) &
@@ -566,7 +566,7 @@ public sealed class InstallationGate
     }
 
     /// <summary>
-    /// Relative roots are refused, and a null root also ends as InvalidState through
+    /// Relative roots are refused, and a null root also ends as InvalidLayout through
     /// ArgumentException. For example /srv/./bp/ becomes /srv/bp.
     /// </summary>
     private static string NormalizeRoot(string value)
