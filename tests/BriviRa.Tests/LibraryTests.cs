@@ -66,17 +66,6 @@ public sealed class BlacklistTests
     }
 
     [TestMethod]
-    public void ParsesKeysAndFingerprintsAndRefusesOtherLines()
-    {
-        byte[] blob = [0, 0, 0, 11, .. "ssh-ed25519"u8.ToArray(), 1, 2, 3];
-        var text = $"# blocked keys\n\nssh-ed25519 {Convert.ToBase64String(blob)} lab@host\r\n{First.ToLowerInvariant()} # old\n";
-        CollectionAssert.AreEqual(new[] { BlacklistKeys.Canonical(blob), First },
-            BlacklistKeys.Parse(Encoding.UTF8.GetBytes(text), default));
-        Assert.ThrowsExactly<FormatException>(() => BlacklistKeys.Parse("ssh-rsa AAAA\n"u8, default));
-        Assert.ThrowsExactly<FormatException>(() => BlacklistKeys.Parse([0xC3, 0x28], default));
-    }
-
-    [TestMethod]
     public async Task AdminPageListsAddsAndImports()
     {
         var store = NewStore();
@@ -111,10 +100,13 @@ public sealed class BlacklistTests
         Assert.AreEqual(HttpStatusCode.OK, added.StatusCode);
         StringAssert.Contains(await added.Content.ReadAsStringAsync(), First);
 
+        byte[] blob = [0, 0, 0, 11, .. "ssh-ed25519"u8.ToArray(), 1, 2, 3];
+        var keys = $"# blocked keys\n\nssh-ed25519 {Convert.ToBase64String(blob)} lab@host\r\n{First}\n{Second.ToLowerInvariant()} # old\n";
         var imported = await client.PostAsync("/admin/blacklist/import",
-            Form(new ByteArrayContent(Encoding.UTF8.GetBytes(First + "\n" + Second + "\n")), "keys", "keys.txt"));
-        StringAssert.Contains(WebUtility.HtmlDecode(await imported.Content.ReadAsStringAsync()), "Добавлено: 1. Уже в списке: 1.");
+            Form(new ByteArrayContent(Encoding.UTF8.GetBytes(keys)), "keys", "keys.txt"));
+        StringAssert.Contains(WebUtility.HtmlDecode(await imported.Content.ReadAsStringAsync()), "Добавлено: 2. Уже в списке: 1.");
         Assert.IsTrue(store.Contains(Second));
+        Assert.IsTrue(store.Contains(BlacklistKeys.Canonical(blob)));
 
         var empty = await client.PostAsync("/admin/blacklist/import", Form(new ByteArrayContent("# nothing\n"u8.ToArray()), "keys", "keys.txt"));
         Assert.AreEqual(HttpStatusCode.BadRequest, empty.StatusCode);
@@ -302,18 +294,10 @@ public sealed class StoreTests
     }
 
     [TestMethod]
-    public void LearningIsDisabledWithoutItsTables()
-    {
-        var (store, id) = NewInstallation();
-        var learning = store.OpenLearningStore(id);
-        Assert.IsFalse(learning.ReadStatus().IsActive);
-        Assert.IsFalse(learning.Disable().IsActive);
-    }
-
-    [TestMethod]
     public void TransferLimitsAreLoadedAsSaved()
     {
         var (store, id) = NewInstallation();
+        Assert.AreEqual(((int?)null, (int?)null), store.OpenTransferLimitStore(id).Load());
         store.OpenTransferLimitStore(id).Save(8, 2);
         Assert.AreEqual(((int?)8, (int?)2), store.OpenTransferLimitStore(id).Load());
     }

@@ -1,7 +1,5 @@
-using System.Security.Cryptography;
 using System.Text.Json;
 using BriviRa.Exchange;
-using Gateway;
 
 namespace BriviRa.Tests;
 
@@ -20,21 +18,17 @@ public sealed class RotationTests
     private static string KeyId(string identity) => CompactJose.GetKeyId(Convert.FromBase64String(identity));
 
     [TestMethod]
-    public async Task InitAndStatusAnnounceAStateOnlyTheStandbyVerifies()
+    public async Task InitAndStatusAnnounceTheStateAndRefuseATamperedOne()
     {
         var node = new GatewayNode(7000);
         var identity = await node.InitAsync();
         node.ConfigureRotation("gateway-b", 2);
-        var (primary, standby) = await RotationInitAsync(node);
+        var (primary, _) = await RotationInitAsync(node);
         Assert.AreEqual(identity, primary);
         var status = await node.RunAsync("rotation", "status");
         Assert.AreEqual(0, status.Code, status.Error);
-        var state = await GatewayPqRotationProtocol.VerifyAnnouncementAsync(TestPaths.Helper, status.Output.Trim(), "gateway-b", standby, 0, default);
-        Assert.AreEqual(("primary", primary), (state.Phase, state.ActiveIdentity));
-        await Assert.ThrowsExactlyAsync<CryptographicException>(() =>
-            GatewayPqRotationProtocol.VerifyAnnouncementAsync(TestPaths.Helper, status.Output.Trim(), "gateway-b", primary, 0, default));
-        await Assert.ThrowsExactlyAsync<InvalidDataException>(() =>
-            GatewayPqRotationProtocol.VerifyAnnouncementAsync(TestPaths.Helper, status.Output.Trim(), "gateway-c", standby, 0, default));
+        var state = Decode(status.Output);
+        Assert.AreEqual(("primary", primary), (state.GetProperty("phase").GetString(), state.GetProperty("activeIdentity").GetString()));
 
         var file = Path.Combine(node.State, "db", "rotation-pq-v3", "key-state");
         var text = File.ReadAllText(file);

@@ -1,7 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Net.WebSockets;
-
 namespace BriviRa.Tests;
 
 /// <summary>Paths and small fixtures shared by the tests.</summary>
@@ -31,17 +27,5 @@ internal static class TestPaths
         var path = Directory.CreateTempSubdirectory("brt").FullName;
         File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         return path;
-    }
-
-    /// <summary>Two WebSockets joined over a loopback TCP connection.</summary>
-    public static async Task<(WebSocket Server, WebSocket Client)> WebSocketPairAsync()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var client = new TcpClient();
-        await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-        var server = await listener.AcceptTcpClientAsync();
-        return (WebSocket.CreateFromStream(server.GetStream(), true, null, Timeout.InfiniteTimeSpan),
-            WebSocket.CreateFromStream(client.GetStream(), false, null, Timeout.InfiniteTimeSpan));
     }
 }
