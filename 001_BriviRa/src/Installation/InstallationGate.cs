@@ -152,8 +152,8 @@ public sealed class InstallationGate
     public InstallationStartupStatus GetStartupStatus(Action<string, Guid> validateState)
     {
         if (validateState is null) throw new ArgumentNullException(nameof(validateState));
-        // Only InstallationStateException becomes RecoveryRequired, while cancellation and other exceptions
-        // propagate. No lock is taken and nothing is written here.
+        // Only InstallationStateException becomes RecoveryRequired, while cancellation and other
+        // exceptions propagate. No lock is taken and nothing is written here.
         try
         {
             // Directories are checked but never created, and a missing one is reported as
