@@ -1,5 +1,6 @@
 #:sdk Microsoft.NET.Sdk.Web
 #:project ../001_BriviRa/BriviRa.csproj
+#:property PublishAot=false
 
 // The library's blacklist page over a gateway's database, on the local administration host.
 // Usage: dotnet run samples/blacklist-admin.cs -- <socket> <databaseFile> <sqliteLibrary>
