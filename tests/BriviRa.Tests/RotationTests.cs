@@ -52,7 +52,7 @@ public sealed class RotationTests
         await b.InitAsync();
         a.ConfigureDirect();
         b.ConfigureDirect();
-        b.ConfigureRotation("gateway-b", 2);
+        b.ConfigureRotation("gateway-b", 10);
         var (primary, standby) = await RotationInitAsync(b);
         a.WriteTrust(primary);
         b.WriteTrust(a.Identity);
