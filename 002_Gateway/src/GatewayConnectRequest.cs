@@ -108,7 +108,8 @@ internal static class GatewayConnectRequest
                 throw new InvalidDataException("Некорректные CONNECT-заголовки.");
             }
             if (name.Equals("Pro" + "xy-Authorization", StringComparison.OrdinalIgnoreCase)
-                || name.Equals("Transfer-Encoding", StringComparison.OrdinalIgnoreCase) && value != "chun" + "ked")
+                || name.Equals("Transfer-Encoding", StringComparison.OrdinalIgnoreCase)
+                || name.Equals("Content-Length", StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidDataException("CONNECT-тоннелю запрещены этот метод и framing.");
             }

@@ -47,6 +47,8 @@ public sealed class GatewayRuleTests
         Assert.AreEqual("example.com:443", await Read("CONNECT Example.com:0443 HTTP/1.1\r\nHost: example.com\r\n\r\n"));
         await Assert.ThrowsExactlyAsync<InvalidDataException>(() => Read("CONNECT example.com:443 HTTP/1.1\r\nAccept: */*\r\n\r\n"));
         await Assert.ThrowsExactlyAsync<InvalidDataException>(() => Read("CONNECT example.com:443 HTTP/1.1\r\nHost: other.example\r\n\r\n"));
+        await Assert.ThrowsExactlyAsync<InvalidDataException>(() => Read("CONNECT example.com:443 HTTP/1.1\r\nHost: example.com\r\nTransfer-Encoding: chunked\r\n\r\n"));
+        await Assert.ThrowsExactlyAsync<InvalidDataException>(() => Read("CONNECT example.com:443 HTTP/1.1\r\nHost: example.com\r\nContent-Length: 0\r\n\r\n"));
     }
 }
 
