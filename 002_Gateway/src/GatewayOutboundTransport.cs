@@ -79,9 +79,9 @@ internal static class GatewayOutboundTransport
                 carrier.Dispose();
                 timeout.Token.ThrowIfCancellationRequested();
             }
-            catch (TransportException ex) {
-                // When the caller's token has fired, cancellation takes precedence over recording
-                // the failure.
+            catch (Exception ex) when (ex is TransportException or OperationCanceledException) {
+                // A transport that fails or runs out its own time gives way to the next. When the
+                // caller's token has fired, cancellation takes precedence over recording the failure.
                 stopping.ThrowIfCancellationRequested();
                 lastError = ex;
             }

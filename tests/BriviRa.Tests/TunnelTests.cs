@@ -43,6 +43,12 @@ public sealed class TunnelTests
             Assert.IsTrue(journal.All(entry => entry.GetProperty("outcome").GetString() == "Allowed"));
             Assert.AreEqual("127.0.0.1", journal[0].GetProperty("forwardedIp").GetString());
             Assert.AreEqual("127.0.0.1", journal[1].GetProperty("directIp").GetString());
+
+            // A first transport that never answers gives way to the next once its own time is out.
+            using var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            silent.Start();
+            using var carrier = await GatewayOutboundTransport.ConnectAsync(new Uri($"quic://{silent.LocalEndpoint}"), null,
+                new Uri($"tls://127.0.0.1:{b.TlsPort}"), TestPaths.Helper, TimeSpan.FromSeconds(5), default);
         }
     }
 
