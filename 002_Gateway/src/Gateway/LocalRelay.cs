@@ -48,7 +48,7 @@ sealed record LocalRelaySettings(
 		if (!Path.IsPathFullyQualified(SocketPath) || Path.EndsInDirectorySeparator(SocketPath))
 			throw new InvalidDataException(StringTable.Text177());
 		string dir = Path.GetDirectoryName(Path.GetFullPath(SocketPath))!;
-		if (IsNestedDirectory(dir, exchangeDataRoot)
+		if (IsSubtreeOf(dir, exchangeDataRoot) || IsSubtreeOf(exchangeDataRoot, dir)
 			|| (exchangeSocket != null && IsNestedDirectory(dir, exchangeSocket)))
 			throw new InvalidDataException(
 				StringTable.Text178());
