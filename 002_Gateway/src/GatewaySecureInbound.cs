@@ -145,11 +145,11 @@ internal sealed class GatewaySecureInbound
 					: await peerStates.ResolveRotatedKeyAsync(keyId,request,trust,tunnelCancellation.Token);
 				if(authenticated is null)
 				{
-					rejection=ConnectionRejectionReason.InsufficientRole;
+					rejection=ConnectionRejectionReason.Unauthorized;
 					return;
 				}
 				peer=new VerifiedConnectionPeer(fingerprint,ConnectionPeerRole.SecureClient,authenticated.Name,null);
-				rejection=ConnectionRejectionReason.InvalidControlMessage;
+				rejection=ConnectionRejectionReason.InsufficientRole;
 				// Route names compare ordinally, so case must match the entry in TcpRoutes.
 				if(authenticated.Role!="gateway"||authenticated.TcpRoutes is null||!authenticated.TcpRoutes.Contains(request,StringComparer.Ordinal))
 					return;

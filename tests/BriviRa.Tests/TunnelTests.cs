@@ -107,7 +107,7 @@ public sealed class TunnelTests
             BlacklistStore.OpenExistingExternal(b.Database, TestPaths.Sqlite).Add([BlacklistKeys.Canonical(Convert.FromBase64String(a.Identity))]);
             Assert.AreEqual("HTTP/1.1 502 Bad Gateway", (await a.ConnectAsync("b.example:443")).Status);
             var journal = Journal(b);
-            Assert.AreEqual("InsufficientRole", journal[0].GetProperty("rejectionReason").GetString());
+            Assert.AreEqual("Unauthorized", journal[0].GetProperty("rejectionReason").GetString());
             Assert.AreEqual("Blocked", journal[1].GetProperty("outcome").GetString());
             Assert.AreEqual("Blocklisted", journal[1].GetProperty("rejectionReason").GetString());
             Assert.AreEqual(0, echo.Connections);
