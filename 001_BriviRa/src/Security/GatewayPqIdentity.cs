@@ -69,7 +69,7 @@ public sealed partial class GatewayPqIdentity : IDisposable
             AsnReader algorithm = identity.ReadSequence();
             if (algorithm.ReadObjectIdentifier() != AlgorithmOid)
             {
-                throw new InvalidDataException("The DPKI identity is not ML-DSA-65.");
+                throw new InvalidDataException("The DPKI identity is not ML-DSA-87.");
             }
             algorithm.ThrowIfNotEmpty();
             if (!identity.TryReadPrimitiveOctetString(out ReadOnlyMemory<byte> seed) || seed.IsEmpty)
