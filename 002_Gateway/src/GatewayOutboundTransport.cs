@@ -74,7 +74,8 @@ internal static class GatewayOutboundTransport
             {
                 var carrier = await ConnectOneAsync(endpoint, quicHelper, timeout.Token);
                 // A carrier that completes after the per-transport limit has fired is disposed,
-                // and the cancellation is rethrown instead of returning the carrier.
+                // and its cancellation is thrown instead of returning the carrier, so the next
+                // transport is tried.
                 if (!timeout.IsCancellationRequested) return carrier;
                 carrier.Dispose();
                 timeout.Token.ThrowIfCancellationRequested();
