@@ -183,13 +183,13 @@ public static class BlacklistAdministration
         var tokens = antiforgery.GetAndStoreTokens(context);
         // PathBase keeps form actions and pager links correct when the app is mounted under a
         // sub-path. The value is encoded because it goes into attributes.
-        var target = H(context.Request.PathBase + Prefix);
-        var token = $"<input type=\"hidden\" name=\"{H(tokens.FormFieldName)}\" value=\"{H(tokens.RequestToken ?? "")}\">";
+        var target = HtmlEncode(context.Request.PathBase + Prefix);
+        var token = $"<input type=\"hidden\" name=\"{HtmlEncode(tokens.FormFieldName)}\" value=\"{HtmlEncode(tokens.RequestToken ?? "")}\">";
         var rows = new StringBuilder();
         var entries = store.List(page);
         foreach (var entry in entries)
         {
-            _ = rows.Append("<tr><td><code>").Append(H(entry.Fingerprint)).Append("</code></td><td>")
+            _ = rows.Append("<tr><td><code>").Append(HtmlEncode(entry.Fingerprint)).Append("</code></td><td>")
                 .Append(entry.AddedAt.UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture))
                 .Append("</td></tr>");
         }
@@ -210,7 +210,7 @@ public static class BlacklistAdministration
             _ = pager.Append("<a href=\"").Append(target).Append("?page=").Append(page + 1)
                 .Append("\" rel=\"next\">Ниже</a>");
         }
-        var result = notice is null ? "" : $"<p class=\"ok\">{H(notice)}</p>";
+        var result = notice is null ? "" : $"<p class=\"ok\">{HtmlEncode(notice)}</p>";
         // The page carries an antiforgery token, so it must not be cached.
         context.Response.Headers.CacheControl = "no-store";
         context.Response.Headers["X-Content-Type-Options"] = "nosniff";
@@ -225,5 +225,5 @@ public static class BlacklistAdministration
     /// <summary>
     /// Every dynamic value in the page passes through here, including notices and fingerprints.
     /// </summary>
-    private static string H(string value) => HtmlEncoder.Default.Encode(value);
+    private static string HtmlEncode(string value) => HtmlEncoder.Default.Encode(value);
 }

@@ -374,7 +374,7 @@ public sealed class AdminCredentialStore
     private static void ReplaceFile(string path, ReadOnlySpan<byte> data, bool overwrite)
     {
         var temporary = path + ".tmp-" + Guid.NewGuid().ToString("N") + ".next";
-        bool committed = false;
+        bool pending = false;
         try
         {
             using (var stream = new FileStream(temporary, WriteOptions(FileMode.CreateNew)))
@@ -382,18 +382,18 @@ public sealed class AdminCredentialStore
                 // The flag is true while a temporary file exists that has not yet been moved into
                 // place. The finally block deletes it then, and a move that succeeded clears the
                 // flag first.
-                committed = true;
+                pending = true;
                 stream.Write(data);
                 // Data is flushed to disk before the rename, so the final name never points at
                 // unwritten content.
                 stream.Flush(flushToDisk: true);
             }
             File.Move(temporary, path, overwrite);
-            committed = false;
+            pending = false;
         }
         finally
         {
-            if (committed)
+            if (pending)
             {
                 try { File.Delete(temporary); }
                 catch (IOException) { }

@@ -518,13 +518,13 @@ public sealed class InstallationGate
     /// StorageAccessFailed.
     /// </summary>
     private static bool EnsureFileIfExists(
-        string path, InstallationFailure symlink, string label)
+        string path, InstallationFailure invalid, string label)
     {
         try
         {
             var attributes = File.GetAttributes(path);
             if ((attributes & (FileAttributes.Directory | FileAttributes.ReparsePoint)) != 0)
-                throw new InstallationStateException(symlink, label + " is not an owned file.");
+                throw new InstallationStateException(invalid, label + " is not an owned file.");
             return true;
         }
         catch (FileNotFoundException)

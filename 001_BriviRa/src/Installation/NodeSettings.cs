@@ -89,13 +89,13 @@ public sealed partial class NodeSettingsStore
             options.UnixCreateMode = PrivateFile;
         }
 
-        var retain = false;
+        var pending = false;
         try
         {
             using (var stream = new FileStream(temporary, options))
             {
                 // Once the temporary file exists, any later failure deletes it.
-                retain = true;
+                pending = true;
                 stream.Write(bytes);
                 // Flushing to disk makes the content durable before the move makes it visible.
                 stream.Flush(flushToDisk: true);
@@ -109,7 +109,7 @@ public sealed partial class NodeSettingsStore
                 File.Move(temporary, _path, overwrite: false);
 #pragma warning restore CA1416
                 // After the move the temporary name is gone, so there is nothing to delete.
-                retain = false;
+                pending = false;
             }
             catch (IOException) when (Path.Exists(_path))
             {
@@ -119,7 +119,7 @@ public sealed partial class NodeSettingsStore
         }
         finally
         {
-            if (retain)
+            if (pending)
             {
                 try
                 {

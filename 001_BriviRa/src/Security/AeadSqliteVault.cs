@@ -19,7 +19,7 @@ public static class AeadSqliteVault
     private const int MaximumSecretSize = 1024 * 1024;
     private const int FormatVersion = 1;
     private const UnixFileMode OwnerRead = UnixFileMode.UserRead;
-    private const UnixFileMode OwnerWrite = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+    private const UnixFileMode OwnerReadWrite = UnixFileMode.UserRead | UnixFileMode.UserWrite;
     private const string Schema = """
         CREATE TABLE IF NOT EXISTS vault_secret (
             singleton INTEGER NOT NULL PRIMARY KEY CHECK (singleton = 1),
@@ -293,7 +293,7 @@ public static class AeadSqliteVault
     {
         // Only the exact modes 0400 and 0600 pass. Any extra bit, such as group read or setuid,
         // falls through to the stricter check below.
-        bool ownerOnly = mode is OwnerRead or OwnerWrite;
+        bool ownerOnly = mode is OwnerRead or OwnerReadWrite;
         if (ownerOnly)
         {
             return true;
@@ -345,7 +345,7 @@ public static class AeadSqliteVault
         {
             // The mode is applied when the file is created, so the file is never readable by
             // others.
-            options.UnixCreateMode = OwnerWrite;
+            options.UnixCreateMode = OwnerReadWrite;
         }
 
         try

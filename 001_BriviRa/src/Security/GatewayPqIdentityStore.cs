@@ -5,14 +5,14 @@ using System.Security.Cryptography;
 namespace BriviRa.Security;
 
 /// <summary>Retains the local ML-DSA gateway identity inside the AEAD-wrapped vault.</summary>
-public sealed partial class GatewayPqIdentityStore
+public sealed class GatewayPqIdentityStore
 {
     /// <summary>The identity vault lies beside the configured database, under this suffix.</summary>
     private const string IdentityFileSuffix = ".pq-identity";
     private readonly string _identityPath;
-    private string sqliteLibrary;
-    private string keyFile;
-    private string vaultScope;
+    private readonly string _sqliteLibrary;
+    private readonly string _keyFile;
+    private readonly string _vaultScope;
 
     public GatewayPqIdentityStore(
         string databasePath,
@@ -20,9 +20,9 @@ public sealed partial class GatewayPqIdentityStore
         string keyFilePath,
         string scope)
     {
-        sqliteLibrary = sqliteLibraryPath;
-        keyFile = keyFilePath;
-        vaultScope = scope;
+        _sqliteLibrary = sqliteLibraryPath;
+        _keyFile = keyFilePath;
+        _vaultScope = scope;
         _identityPath = databasePath + IdentityFileSuffix;
     }
 
@@ -31,7 +31,7 @@ public sealed partial class GatewayPqIdentityStore
     public GatewayPqIdentity Load()
     {
         return GatewayPqIdentity.Import(
-            AeadSqliteVault.Read(_identityPath, sqliteLibrary, keyFile, vaultScope));
+            AeadSqliteVault.Read(_identityPath, _sqliteLibrary, _keyFile, _vaultScope));
     }
 
     /// <summary>
@@ -57,7 +57,7 @@ public sealed partial class GatewayPqIdentityStore
         {
             using GatewayPqIdentity identity = GatewayPqIdentity.Import(record.AsSpan());
             AeadSqliteVault.WriteNew(
-                _identityPath, sqliteLibrary, keyFile, vaultScope, identity.Record);
+                _identityPath, _sqliteLibrary, _keyFile, _vaultScope, identity.Record);
         }
         finally
         {
