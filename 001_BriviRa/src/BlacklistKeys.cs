@@ -5,7 +5,7 @@ using System.Text;
 namespace BriviRa;
 
 /// <summary>Общий разбор присылаемых форм и TXT-файлов в SHA256-отпечатки.</summary>
-internal static partial class BlacklistKeys
+internal static class BlacklistKeys
 {
     public const int MaxBytes = 262_144;
     public const int MaxLines = 4_096;

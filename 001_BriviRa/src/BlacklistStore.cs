@@ -133,7 +133,7 @@ public sealed class BlacklistStore
                     "A block request names too many certificates.");
             canonical.Add(BlacklistKeys.Normalize(fingerprint));
         }
-        // An empty or all-duplicate-free-of-nothing input never opens the database.
+        // An empty input never opens the database.
         if (canonical.Count == 0) return 0;
         using var database = Database.Open(_databasePath, create: false);
         // IMMEDIATE takes the write lock before the first insert.

@@ -1,6 +1,6 @@
 namespace BriviRa;
 
-public sealed partial class LearningStore
+public sealed class LearningStore
 {
     public const int CandidatePageSize = 100;
 
@@ -284,7 +284,7 @@ public sealed partial class LearningStore
 
         // An existing pairing is reported as granted even outside learning. New pairings are
         // recorded only while learning is active.
-        if (isLearning & exists && !added)
+        if (isLearning && exists && !added)
         {
             RecordPairing(database, canonicalFingerprint, mode, scope);
             added = true;

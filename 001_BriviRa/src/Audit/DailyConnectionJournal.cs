@@ -12,7 +12,7 @@ namespace BriviRa.Audit;
 /// disk under a process-wide lock for the journal directory. Appending after an
 /// unterminated final line is refused.
 /// </summary>
-public sealed partial class DailyConnectionJournal
+public sealed class DailyConnectionJournal
 {
     public const int MaximumPageSize = 200;
     private const int MaximumLineBytes = 4096;

@@ -3,7 +3,7 @@ using System.Globalization;
 namespace BriviRa.Installation;
 
 /// <summary>
-/// Resolves a per-book native time zone without applying any process default.
+/// Resolves a per-journal native time zone without applying any process default.
 /// A named zone is preferred; whole-hour offsets remain supported for systems
 /// whose invariant globalization cannot resolve IANA names.
 /// </summary>

@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 namespace BriviRa.Security;
 
 /// <summary>Re-loadable DPKI identity for the host that owns the SQLite vault.</summary>
-public sealed partial class GatewayPqIdentity : IDisposable
+public sealed class GatewayPqIdentity : IDisposable
 {
     public const int MaximumKeySize = 8192;
     public const string AlgorithmOid = "2.16.840.1.101.3.4.3.19";
