@@ -143,7 +143,7 @@ internal sealed partial class GatewayPrivatePeerState : IDisposable
 
         // A fixed trust entry is tried before querying every peer's status endpoint. This avoids
         // the network round trips when the key is already trusted.
-        var fixedEntry = trust.Find2(keyId, null);
+        var fixedEntry = trust.Find(keyId, null);
         if (fixedEntry != null)
         {
             return fixedEntry;
@@ -183,7 +183,7 @@ internal sealed partial class GatewayPrivatePeerState : IDisposable
     {
         var status = await peer.GetStatusAsync(stopping);
         return status.Phase != "paused" && GatewayPqRotationProtocol.ComputeKeyId(status.ActiveIdentity) == keyId
-            ? trust.Find2(peer.InitialKeyId)
+            ? trust.Find(peer.InitialKeyId)
             : null;
     }
 

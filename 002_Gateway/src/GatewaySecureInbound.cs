@@ -141,7 +141,7 @@ internal sealed class GatewaySecureInbound
 					return;
 				var keyId=CompactJose.GetKeyId(publicKey);
 				var authenticated=peerStates is null
-					? trust.Find2(keyId,null)
+					? trust.Find(keyId,null)
 					: await peerStates.ResolveRotatedKeyAsync(keyId,request,trust,tunnelCancellation.Token);
 				if(authenticated is null)
 				{

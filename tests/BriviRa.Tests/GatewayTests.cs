@@ -31,9 +31,9 @@ public sealed class GatewayRuleTests
         var routes = new TcpRouteTable([new TcpRouteDefinition("echo", "127.0.0.1", 7000)]);
         var path = Path.Combine(node.State, "trust.json");
         var registry = new TrustRegistry(path, new HttpRouteTable([]), routes, null, null, SpkiDecoder.DecodeBase64Spki);
-        var entry = registry.Find2(CompactJose.GetKeyId(Convert.FromBase64String(identity)));
+        var entry = registry.Find(CompactJose.GetKeyId(Convert.FromBase64String(identity)));
         CollectionAssert.AreEqual(new[] { "echo" }, entry!.TcpRoutes);
-        Assert.IsNull(registry.Find2(CompactJose.GetKeyId([1, 2, 3])));
+        Assert.IsNull(registry.Find(CompactJose.GetKeyId([1, 2, 3])));
         File.WriteAllText(path, File.ReadAllText(path).Replace("\"echo\"", "\"other\""));
         Assert.ThrowsExactly<InvalidDataException>(() =>
             new TrustRegistry(path, new HttpRouteTable([]), routes, null, null, SpkiDecoder.DecodeBase64Spki));

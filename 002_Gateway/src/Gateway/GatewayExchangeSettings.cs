@@ -7,13 +7,13 @@ using BriviRa.Exchange;
 
 namespace Gateway;
 
-internal sealed record GatewayExchangeSettings(string? SocketPath, int? TestHttpPort, string AllowedPeerIp, string DatabaseFile, string SqliteLibrary, string TrustFile, int MaximumEnvelopeBytes, int MaximumBodyBytes, int MaximumLifetimeSeconds, int AllowedClockSkewSeconds, int UpstreamTimeoutSeconds, HttpRouteDefinition[] HttpRoutes, TcpRouteDefinition[] TcpRoutes, int MaximumConcurrentTunnels, int MaximumTunnelHandshakeBytes, GatewayPullSettings Pull = null, WanSettings Wan = null, int? TunnelHttpPort = default(int?))
+internal sealed record GatewayExchangeSettings(string? SocketPath, int? TestHttpPort, string AllowedPeerIp, string DatabaseFile, string SqliteLibrary, string TrustFile, int MaximumEnvelopeBytes, int MaximumBodyBytes, int MaximumLifetimeSeconds, int AllowedClockSkewSeconds, int UpstreamTimeoutSeconds, HttpRouteDefinition[] HttpRoutes, TcpRouteDefinition[] TcpRoutes, int MaximumConcurrentTunnels, int MaximumTunnelHandshakeBytes, GatewayPullSettings Pull = null, WanSettings Wan = null, int? TunnelHttpPort = null)
 {
     public static GatewayExchangeSettings Load(string path)
     {
         if (!Path.IsPathFullyQualified(path))
         {
-            throw new System.ArgumentException(StringTable.Text152());
+            throw new ArgumentException(StringTable.Text152());
         }
 
         // Directories, devices and reparse points such as symbolic links are refused before the
@@ -23,27 +23,27 @@ internal sealed record GatewayExchangeSettings(string? SocketPath, int? TestHttp
             throw new InvalidDataException(StringTable.Text153());
         }
 
-        using FileStream fileStream = File.OpenRead(path);
+        using FileStream stream = File.OpenRead(path);
         // One byte more than the 8192 limit, so an oversized file is caught without reading all of
         // it.
-        Span<byte> span = stackalloc byte[8193];
-        int num = fileStream.ReadAtLeast(span, span.Length, throwOnEndOfStream: false);
+        Span<byte> buffer = stackalloc byte[8193];
+        int length = stream.ReadAtLeast(buffer, buffer.Length, throwOnEndOfStream: false);
         // An empty file is rejected as well.
-        if (num > 8192 || num == 0)
+        if (length > 8192 || length == 0)
         {
             throw new InvalidDataException(StringTable.Text154());
         }
 
-        GatewayExchangeSettings settings = CompactJose.Deserialize<GatewayExchangeSettings>(span.Slice(0, num));
+        GatewayExchangeSettings settings = CompactJose.Deserialize<GatewayExchangeSettings>(buffer[..length]);
         // Only the local socket mode may leave Wan set alongside it.
-        bool flag = !settings.TunnelHttpPort.HasValue && settings.SocketPath != null && Path.IsPathFullyQualified(settings.SocketPath) && !settings.TestHttpPort.HasValue && settings.AllowedPeerIp == null;
+        bool unixSocket = !settings.TunnelHttpPort.HasValue && settings.SocketPath != null && Path.IsPathFullyQualified(settings.SocketPath) && !settings.TestHttpPort.HasValue && settings.AllowedPeerIp == null;
         // The test port must be 1024 to 65535, and the allowed peer must be an IPv4 address.
-        bool flag2 = !settings.TunnelHttpPort.HasValue && settings.SocketPath == null && settings.TestHttpPort.HasValue && settings.TestHttpPort >= 1024 && settings.TestHttpPort <= 65535 && IPAddress.TryParse(settings.AllowedPeerIp, out IPAddress result) && result.AddressFamily == AddressFamily.InterNetwork;
-        bool flag3 = !settings.TunnelHttpPort.HasValue && settings.Wan != null && settings.SocketPath == null && !settings.TestHttpPort.HasValue && settings.AllowedPeerIp == null;
-        bool flag4 = settings != null && settings.TunnelHttpPort.HasValue && settings.TunnelHttpPort >= 1 && settings.TunnelHttpPort <= 65535 && settings.SocketPath == null && !settings.TestHttpPort.HasValue && settings.AllowedPeerIp == null && settings.Wan == null;
+        bool loopbackHttp = !settings.TunnelHttpPort.HasValue && settings.SocketPath == null && settings.TestHttpPort.HasValue && settings.TestHttpPort >= 1024 && settings.TestHttpPort <= 65535 && IPAddress.TryParse(settings.AllowedPeerIp, out IPAddress peerIp) && peerIp.AddressFamily == AddressFamily.InterNetwork;
+        bool wanOnly = !settings.TunnelHttpPort.HasValue && settings.Wan != null && settings.SocketPath == null && !settings.TestHttpPort.HasValue && settings.AllowedPeerIp == null;
+        bool tunnelHttp = settings != null && settings.TunnelHttpPort.HasValue && settings.TunnelHttpPort >= 1 && settings.TunnelHttpPort <= 65535 && settings.SocketPath == null && !settings.TestHttpPort.HasValue && settings.AllowedPeerIp == null && settings.Wan == null;
         // At least one listening mode must hold. The body limit may not exceed the envelope limit
         // (2048 bytes to 64 MiB), and the two route lists together need at least one route.
-        if ((!flag && !flag2 && !flag3 && !flag4) || !Path.IsPathFullyQualified(settings.DatabaseFile) || !Path.IsPathFullyQualified(settings.SqliteLibrary) || !Path.IsPathFullyQualified(settings.TrustFile) || settings.MaximumEnvelopeBytes < 2048 || settings.MaximumEnvelopeBytes > 67108864 || settings.MaximumBodyBytes < 1 || settings.MaximumBodyBytes > settings.MaximumEnvelopeBytes || settings.MaximumLifetimeSeconds < 1 || settings.MaximumLifetimeSeconds > 3600 || settings.AllowedClockSkewSeconds < 0 || settings.AllowedClockSkewSeconds > 300 || settings.UpstreamTimeoutSeconds < 1 || settings.UpstreamTimeoutSeconds > 3600 || settings.HttpRoutes == null || settings.TcpRoutes == null || settings.HttpRoutes.Length + settings.TcpRoutes.Length == 0 || settings.MaximumConcurrentTunnels < 1 || settings.MaximumConcurrentTunnels > 1024 || settings.MaximumTunnelHandshakeBytes < 2048 || settings.MaximumTunnelHandshakeBytes > 65536)
+        if ((!unixSocket && !loopbackHttp && !wanOnly && !tunnelHttp) || !Path.IsPathFullyQualified(settings.DatabaseFile) || !Path.IsPathFullyQualified(settings.SqliteLibrary) || !Path.IsPathFullyQualified(settings.TrustFile) || settings.MaximumEnvelopeBytes < 2048 || settings.MaximumEnvelopeBytes > 67108864 || settings.MaximumBodyBytes < 1 || settings.MaximumBodyBytes > settings.MaximumEnvelopeBytes || settings.MaximumLifetimeSeconds < 1 || settings.MaximumLifetimeSeconds > 3600 || settings.AllowedClockSkewSeconds < 0 || settings.AllowedClockSkewSeconds > 300 || settings.UpstreamTimeoutSeconds < 1 || settings.UpstreamTimeoutSeconds > 3600 || settings.HttpRoutes == null || settings.TcpRoutes == null || settings.HttpRoutes.Length + settings.TcpRoutes.Length == 0 || settings.MaximumConcurrentTunnels < 1 || settings.MaximumConcurrentTunnels > 1024 || settings.MaximumTunnelHandshakeBytes < 2048 || settings.MaximumTunnelHandshakeBytes > 65536)
         {
             throw new InvalidDataException(StringTable.Text155());
         }
@@ -60,13 +60,13 @@ internal sealed record GatewayExchangeSettings(string? SocketPath, int? TestHttp
         {
             // The test port mode does not exclude Wan by itself, so the combination is refused
             // here.
-            if (flag2)
+            if (loopbackHttp)
             {
                 throw new InvalidDataException(StringTable.Text156());
             }
 
             // In wide-area-only mode the socket path passed here is null.
-            settings.Wan.ValidateSocketPaths(new string[] { settings.SocketPath });
+            settings.Wan.ValidateSocketPaths(settings.SocketPath);
             // The result is discarded, so this call matters only for any exception it raises
             // during load.
             settings.Wan.ToEndPoint();

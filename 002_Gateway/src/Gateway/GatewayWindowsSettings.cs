@@ -29,13 +29,13 @@ internal sealed record GatewayWindowsSettings(
 
     private static void VerifyCertificateFile(string value)
     {
-        var fullPath = Path.IsPathFullyQualified(value);
+        var isFullyQualified = Path.IsPathFullyQualified(value);
         // Attributes are read only for fully qualified paths, and a missing file throws from
         // File.GetAttributes. Directories, devices and reparse points such as symlinks fail the
         // check.
-        var isRegularFile = fullPath && (File.GetAttributes(value) & (FileAttributes.Directory | FileAttributes.Device | FileAttributes.ReparsePoint)) == (FileAttributes)0;
+        var isRegularFile = isFullyQualified && (File.GetAttributes(value) & (FileAttributes.Directory | FileAttributes.Device | FileAttributes.ReparsePoint)) == 0;
 
-        if (fullPath is not true || isRegularFile is not true)
+        if (!isFullyQualified || !isRegularFile)
         {
             throw new InvalidDataException(StringTable.Text151());
         }

@@ -6,7 +6,7 @@ namespace Gateway;
 
 internal static partial class SpkiDecoder
 {
-	private const int Value = 2_592;
+	private const int PublicKeySize = 2_592;
 	internal const int MaxEncodedLength = 2_624;
 	// The same marker that GatewayPeerIdentity requires before the DER SubjectPublicKeyInfo.
 	private static ReadOnlySpan<byte> Magic => "BPI3"u8;
@@ -21,7 +21,7 @@ internal static partial class SpkiDecoder
 
 	internal static void ValidateSpki(ReadOnlyMemory<byte> value)
 	{
-		if (value.Length <= Magic.Length + Value || value.Length > MaxEncodedLength || !value.Span.StartsWith(Magic)) throw new CryptographicException(StringTable.Text73());
+		if (value.Length <= Magic.Length + PublicKeySize || value.Length > MaxEncodedLength || !value.Span.StartsWith(Magic)) throw new CryptographicException(StringTable.Text73());
 		try
 		{
 			var subject = new AsnReader(value[Magic.Length..], AsnEncodingRules.DER);
@@ -29,7 +29,7 @@ internal static partial class SpkiDecoder
 			var algorithm = info.ReadSequence();
 			if (algorithm.ReadObjectIdentifier() != StringTable.Text74()) throw new CryptographicException(StringTable.Text71());
 			algorithm.ThrowIfNotEmpty();
-			if (!info.TryReadPrimitiveBitString(out var unused, out var key) || unused != 0 || key.Length != Value) throw new CryptographicException(StringTable.Text75());
+			if (!info.TryReadPrimitiveBitString(out var unused, out var key) || unused != 0 || key.Length != PublicKeySize) throw new CryptographicException(StringTable.Text75());
 			info.ThrowIfNotEmpty();
 			subject.ThrowIfNotEmpty();
 		}

@@ -10,7 +10,7 @@ internal sealed record TrustEntry(
     string[]? TcpRoutes = null)
 {
     /// <summary>
-    /// This is kept out of JSON. Find2 sets it for entries that come from the learning store.
+    /// This is kept out of JSON. Find sets it for entries that come from the learning store.
     /// </summary>
     [JsonIgnore]
     public bool IsLearned { get; init; }

@@ -52,7 +52,7 @@ internal sealed class TrustRegistry
         Entries();
     }
 
-    public TrustEntry? Find2(
+    public TrustEntry? Find(
         string keyId,
         IReadOnlySet<string>? wanKeyIds = null)
     {
