@@ -33,14 +33,14 @@ internal static class GatewayConnectRequest
             {
                 if (length == 1)
                     return null!;
-                throw new InvalidDataException($"Незавершённый запрос {"CO" + "NNECT"}.");
+                throw new InvalidDataException("Незавершённый запрос CONNECT.");
             }
 
             if (length >= 4 && request.AsSpan(length - 4, 4).SequenceEqual("\r\n\r\n"u8))
                 return Parse(request.AsSpan(0, length - 4));
         }
 
-        throw new InvalidDataException("Заголовки " + "CO" + "NNECT превышают допустимый размер.");
+        throw new InvalidDataException("Заголовки CONNECT превышают допустимый размер.");
     }
 
     public static bool TryParseAuthority(string value, out string normalized)
@@ -86,7 +86,7 @@ internal static class GatewayConnectRequest
         // header. A bare LF left inside a line fails the control-character check.
         var lines = Encoding.ASCII.GetString(bytes).Split("\r\n", StringSplitOptions.None);
         var request = lines[0].Split(' ');
-        if (request.Length != 3 || request[0] != "CO" + "NNECT" || request[2] != "HT" + "TP/1.1"
+        if (request.Length != 3 || request[0] != "CONNECT" || request[2] != "HTTP/1.1"
             || !TryParseAuthority(request[1], out var normalized))
         {
             throw new InvalidDataException("Некорректный первый CONNECT-запрос.");
@@ -107,17 +107,17 @@ internal static class GatewayConnectRequest
             {
                 throw new InvalidDataException("Некорректные CONNECT-заголовки.");
             }
-            if (name.Equals("Pro" + "xy-Authorization", StringComparison.OrdinalIgnoreCase)
+            if (name.Equals("Proxy-Authorization", StringComparison.OrdinalIgnoreCase)
                 || name.Equals("Transfer-Encoding", StringComparison.OrdinalIgnoreCase)
                 || name.Equals("Content-Length", StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidDataException("CONNECT-тоннелю запрещены этот метод и framing.");
             }
-            if (name.Equals("Hos" + "t", StringComparison.OrdinalIgnoreCase) && !MatchesAuthority(value, normalized))
+            if (name.Equals("Host", StringComparison.OrdinalIgnoreCase) && !MatchesAuthority(value, normalized))
                 throw new InvalidDataException("Authority CONNECT и заголовок Host не совпадают.");
         }
 
-        if (!names.Contains("Hos" + "t")) throw new InvalidDataException("CONNECT-запрос не содержит заголовок Host.");
+        if (!names.Contains("Host")) throw new InvalidDataException("CONNECT-запрос не содержит заголовок Host.");
         return normalized;
     }
 

@@ -68,7 +68,7 @@ internal static class GatewayControlHost
         {
             // This host name only fills the request URI. ConnectCallback ignores it and always
             // dials the pipe or socket.
-            BaseAddress = new Uri("http" + "://" + "gateway"),
+            BaseAddress = new Uri("http://gateway"),
             Timeout = TimeSpan.FromSeconds(10)
         };
         return client;
