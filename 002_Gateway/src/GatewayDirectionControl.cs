@@ -6,7 +6,7 @@ using App.Strings;
 /// <summary>Separately controlled direct incoming and outgoing negotiations.</summary>
 internal sealed class GatewayDirectionControl : IDisposable
 {
-    const string Path = "/control/v1/directions";
+    const string DirectionsPath = "/control/v1/directions";
     /// <summary>
     /// Web defaults give camelCase, case-insensitive names; duplicate or unknown properties and
     /// missing constructor values make the file or request invalid instead of being ignored.
@@ -18,7 +18,7 @@ internal sealed class GatewayDirectionControl : IDisposable
         UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow
     };
     const int MaximumFileBytes = 1024;
-    const UnixFileMode Mode = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute;
+    const UnixFileMode PrivateDirectory = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute;
     const UnixFileMode FilePermissions = UnixFileMode.UserRead | UnixFileMode.UserWrite;
     readonly string file;
     readonly object stateLock = new();
@@ -32,7 +32,7 @@ internal sealed class GatewayDirectionControl : IDisposable
 
     public GatewayDirectionControl(string stateDirectory)
     {
-        if (!System.IO.Path.IsPathFullyQualified(stateDirectory))
+        if (!Path.IsPathFullyQualified(stateDirectory))
             throw new ArgumentException("The Gateway state directory must be absolute.", nameof(stateDirectory));
         var directory = new DirectoryInfo(stateDirectory);
         // The mask also catches a symlinked directory, which carries both flags and so fails the
@@ -43,7 +43,7 @@ internal sealed class GatewayDirectionControl : IDisposable
         if (!OperatingSystem.IsWindows() &&
             (File.GetUnixFileMode(directory.FullName) & (UnixFileMode.GroupWrite | UnixFileMode.OtherWrite)) != 0)
             throw new InvalidDataException("The Gateway state directory must not be group or world writable.");
-        file = System.IO.Path.Combine(directory.FullName, "direction-control.json");
+        file = Path.Combine(directory.FullName, "direction-control.json");
         var state = Read();
         // A missing state file reads as both directions on.
         incoming = state.Incoming ? new CancellationTokenSource() : null;
@@ -59,25 +59,25 @@ internal sealed class GatewayDirectionControl : IDisposable
     /// <summary>Returns the control endpoint path beside a Gateway socket.</summary>
     public static string ResolveSocketPath(string socket)
     {
-        if (!System.IO.Path.IsPathFullyQualified(socket) || System.IO.Path.EndsInDirectorySeparator(socket))
+        if (!Path.IsPathFullyQualified(socket) || Path.EndsInDirectorySeparator(socket))
             throw new ArgumentException(StringTable.Text27(), StringTable.Text28());
-        return System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(socket))!,
+        return Path.Combine(Path.GetDirectoryName(Path.GetFullPath(socket))!,
             StringTable.Text29(), StringTable.Text30());
     }
 
     /// <summary>Creates the Unix-domain Gateway control API.</summary>
     public WebApplication BuildControlApp(string socket)
     {
-        if (!System.IO.Path.IsPathFullyQualified(socket) || System.IO.Path.EndsInDirectorySeparator(socket))
+        if (!Path.IsPathFullyQualified(socket) || Path.EndsInDirectorySeparator(socket))
             throw new ArgumentException(StringTable.Text31(), StringTable.Text20());
-        var path = System.IO.Path.GetFullPath(socket);
+        var path = Path.GetFullPath(socket);
         if (!OperatingSystem.IsWindows())
         {
             // The mode applies only when the directory is created. The check below requires
             // exactly 0700, so an existing 0755 parent is refused.
-            var parent = Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!, Mode);
+            var parent = Directory.CreateDirectory(Path.GetDirectoryName(path)!, PrivateDirectory);
             if ((parent.Attributes & FileAttributes.ReparsePoint) != 0 ||
-                File.GetUnixFileMode(parent.FullName) != Mode)
+                File.GetUnixFileMode(parent.FullName) != PrivateDirectory)
                 throw new InvalidDataException(
                     "The Gateway control endpoint parent must be private and not a reparse point.");
         }
@@ -85,7 +85,7 @@ internal sealed class GatewayDirectionControl : IDisposable
         var builder = GatewayControlHost.CreateBuilder(path);
         builder.Logging.ClearProviders();
         var app = builder.Build();
-        app.MapGet(Path, (HttpContext context) =>
+        app.MapGet(DirectionsPath, (HttpContext context) =>
         {
             context.Response.Headers.CacheControl = "no-store";
             lock (stateLock)
@@ -94,7 +94,7 @@ internal sealed class GatewayDirectionControl : IDisposable
                 return Results.Json(Snapshot());
             }
         });
-        app.MapPut(Path + "/{direction}", async (string direction, DirectionCommand change,
+        app.MapPut(DirectionsPath + "/{direction}", async (string direction, DirectionCommand change,
             HttpContext context) =>
         {
             // The nullable flag turns a body without "enabled" into 400 instead of a silent "off".
@@ -110,8 +110,8 @@ internal sealed class GatewayDirectionControl : IDisposable
     /// <summary>Calls a direction control endpoint on a Gateway control socket.</summary>
     public static async Task<string> RequestAsync(string path, string direction, string action)
     {
-        if (!System.IO.Path.IsPathFullyQualified(path) ||
-            System.IO.Path.EndsInDirectorySeparator(path))
+        if (!Path.IsPathFullyQualified(path) ||
+            Path.EndsInDirectorySeparator(path))
             throw new ArgumentException("The Gateway direction control socket path must be absolute.", nameof(path));
         // Only "status" goes without an action; the two directions need "on" or "off".
         if (!(direction == "status" && action is null) &&
@@ -120,8 +120,8 @@ internal sealed class GatewayDirectionControl : IDisposable
             throw new ArgumentException("Use status, incoming on|off, or outgoing on|off.");
         using var client = GatewayControlHost.CreateHttpClient(path);
         using var response = direction == "status"
-            ? await client.GetAsync(Path)
-            : await client.PutAsJsonAsync(Path + "/" + direction,
+            ? await client.GetAsync(DirectionsPath)
+            : await client.PutAsJsonAsync(DirectionsPath + "/" + direction,
                 new DirectionCommand(action == "on"));
         // A rejected request such as 400 becomes an exception rather than a returned body.
         response.EnsureSuccessStatusCode();
@@ -217,25 +217,25 @@ internal sealed class GatewayDirectionControl : IDisposable
         // Creating the file as 0600 lets the renamed file pass the exact-mode check on the next
         // read.
         if (!OperatingSystem.IsWindows()) options.UnixCreateMode = FilePermissions;
-        var moved = false;
+        var pending = false;
         try
         {
             using (var stream = new FileStream(temporary, options))
             {
                 // True while the temporary file exists and has not yet replaced the state file, so
                 // a failure deletes it.
-                moved = true;
+                pending = true;
                 JsonSerializer.Serialize(stream, state, JsonOptions);
                 // Flushing to disk before the rename keeps the state file from being replaced by
                 // incomplete content.
                 stream.Flush(true);
             }
             File.Move(temporary, file, true);
-            moved = false;
+            pending = false;
         }
         finally
         {
-            if (moved)
+            if (pending)
             {
                 try { File.Delete(temporary); } catch (IOException) { } catch (UnauthorizedAccessException) { }
             }
