@@ -3,7 +3,7 @@ using System.Text;
 using App.Strings;
 using Gateway;
 
-internal sealed partial class GatewayPrivatePeerState : IDisposable
+internal sealed class GatewayPrivatePeerState : IDisposable
 {
     private const int MaximumPeerFileBytes = 16384;
 
@@ -153,9 +153,9 @@ internal sealed partial class GatewayPrivatePeerState : IDisposable
         foreach (var peer in _peers)
         {
             stopping.ThrowIfCancellationRequested();
-            var key = await ResolveKnownAsync(
+            var entry = await ResolveKnownAsync(
                 peer, keyId, requested, trust, stopping);
-            if (key == null)
+            if (entry == null)
             {
                 continue;
             }
@@ -167,7 +167,7 @@ internal sealed partial class GatewayPrivatePeerState : IDisposable
                 return null;
             }
 
-            discovered = key;
+            discovered = entry;
         }
 
         return discovered;
@@ -401,13 +401,13 @@ internal sealed partial class GatewayPrivatePeerState : IDisposable
                             StringTable.Text39();
             // While this is true, the temporary file exists and is deleted if writing or the move
             // fails. After a successful move, nothing is deleted.
-            var moved = false;
+            var pending = false;
             try
             {
                 // CreateNew with a fresh GUID name never reuses an existing temporary file.
                 using (var output = new FileStream(temporary, PeerFileOptions(FileMode.CreateNew)))
                 {
-                    moved = true;
+                    pending = true;
                     output.Write(Encoding.ASCII.GetBytes(status));
                     // The data is flushed to disk before the rename, so the replaced state file
                     // never points at unwritten contents.
@@ -415,11 +415,11 @@ internal sealed partial class GatewayPrivatePeerState : IDisposable
                 }
 
                 File.Move(temporary, _statePath, true);
-                moved = false;
+                pending = false;
             }
             finally
             {
-                if (moved)
+                if (pending)
                 {
                     File.Delete(temporary);
                 }

@@ -8,13 +8,13 @@ namespace Gateway;
 internal sealed class FingerprintStore(string stateDirectory)
 {
 	private const int RecordVersion = 3;
-	private const int Page = 16_384;
+	private const int MaxPinBytes = 16_384;
 	internal const int MaxReportBytes = 16_777_216;
 	private const int MaxPeers = 16_384;
 	private const UnixFileMode ReadWrite = UnixFileMode.UserRead | UnixFileMode.UserWrite;
 	private const UnixFileMode PrivateDirectory = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute;
-	private const UnixFileMode Unsafe = UnixFileMode.GroupRead | UnixFileMode.GroupWrite | UnixFileMode.GroupExecute | UnixFileMode.OtherRead | UnixFileMode.OtherWrite | UnixFileMode.OtherExecute;
-	private const FileAttributes Reparse = FileAttributes.Device | FileAttributes.Directory | FileAttributes.ReparsePoint;
+	private const UnixFileMode NonOwnerAccess = UnixFileMode.GroupRead | UnixFileMode.GroupWrite | UnixFileMode.GroupExecute | UnixFileMode.OtherRead | UnixFileMode.OtherWrite | UnixFileMode.OtherExecute;
+	private const FileAttributes UnsafeFile = FileAttributes.Device | FileAttributes.Directory | FileAttributes.ReparsePoint;
 	private readonly string directory = Path.Combine(Path.GetFullPath(stateDirectory), StringTable.Text77());
 
 	public string? Find(string direction, string endpoint, string route)
@@ -46,7 +46,7 @@ internal sealed class FingerprintStore(string stateDirectory)
 		var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, Share = FileShare.None };
 		if (!OperatingSystem.IsWindows()) options.UnixCreateMode = ReadWrite;
 		var payload = CompactJose.Serialize(new PinRecord(RecordVersion, binding, signingSpki));
-		if (payload.Length > Page) throw new InvalidDataException(StringTable.Text79());
+		if (payload.Length > MaxPinBytes) throw new InvalidDataException(StringTable.Text79());
 		var created = false;
 		try
 		{
@@ -74,10 +74,10 @@ internal sealed class FingerprintStore(string stateDirectory)
 	{
 		var fingerprint = Fingerprint(local);
 		var peers = new List<PeerObservation>();
-		if (Exists()) foreach (var host in Directory.EnumerateFiles(directory, StringTable.Text87()))
+		if (Exists()) foreach (var file in Directory.EnumerateFiles(directory, StringTable.Text87()))
 		{
 			if (peers.Count >= MaxPeers) throw new InvalidDataException(StringTable.Text88());
-			var record = Open(host);
+			var record = Open(file);
 			if (record is not null) peers.Add(new(record.Binding, Fingerprint(record.SigningSpki)));
 		}
 		return new(RecordVersion, fingerprint, [.. peers.OrderBy(static peer => peer.Binding.Direction, StringComparer.Ordinal).ThenBy(static peer => peer.Binding.Endpoint, StringComparer.Ordinal).ThenBy(static peer => peer.Binding.Route, StringComparer.Ordinal)]);
@@ -88,13 +88,13 @@ internal sealed class FingerprintStore(string stateDirectory)
 		try
 		{
 			var kind = File.GetAttributes(path);
-			if ((kind & Reparse) != 0 || !OperatingSystem.IsWindows() && (File.GetUnixFileMode(path) & Unsafe) != 0) throw new InvalidDataException(StringTable.Text89());
+			if ((kind & UnsafeFile) != 0 || !OperatingSystem.IsWindows() && (File.GetUnixFileMode(path) & NonOwnerAccess) != 0) throw new InvalidDataException(StringTable.Text89());
 		}
 		catch (FileNotFoundException) { return null; }
 		using var file = File.OpenRead(path);
-		var buffer = new byte[Page + 1];
+		var buffer = new byte[MaxPinBytes + 1];
 		var read = file.ReadAtLeast(buffer, buffer.Length, throwOnEndOfStream: false);
-		if (read is > Page or 0) throw new InvalidDataException(StringTable.Text90());
+		if (read is > MaxPinBytes or 0) throw new InvalidDataException(StringTable.Text90());
 		var record = CompactJose.Deserialize<PinRecord>(buffer.AsSpan(0, read));
 		if (record.Version != RecordVersion || record.Binding is null) throw new InvalidDataException(StringTable.Text91());
 		Validate(record.Binding);
@@ -108,7 +108,7 @@ internal sealed class FingerprintStore(string stateDirectory)
 		try
 		{
 			var kind = File.GetAttributes(directory);
-			if ((kind & (FileAttributes.Directory | FileAttributes.ReparsePoint)) != FileAttributes.Directory || !OperatingSystem.IsWindows() && (File.GetUnixFileMode(directory) & Unsafe) != 0) throw new InvalidDataException(StringTable.Text93());
+			if ((kind & (FileAttributes.Directory | FileAttributes.ReparsePoint)) != FileAttributes.Directory || !OperatingSystem.IsWindows() && (File.GetUnixFileMode(directory) & NonOwnerAccess) != 0) throw new InvalidDataException(StringTable.Text93());
 				return true;
 		}
 		catch (Exception exception) when (exception is FileNotFoundException or DirectoryNotFoundException) { return false; }
@@ -139,7 +139,7 @@ internal sealed class FingerprintStore(string stateDirectory)
 		return StringTable.Text52() + Convert.ToHexString(SHA256.HashData(decoded));
 	}
 
-	private static bool Print(string fingerprint) => fingerprint is { Length: 71 } && fingerprint.StartsWith(StringTable.Text52(), StringComparison.Ordinal) && fingerprint.AsSpan(7).IndexOfAnyExcept(StringTable.Text98().AsSpan()) < 0;
+	private static bool IsFingerprint(string fingerprint) => fingerprint is { Length: 71 } && fingerprint.StartsWith(StringTable.Text52(), StringComparison.Ordinal) && fingerprint.AsSpan(7).IndexOfAnyExcept(StringTable.Text98().AsSpan()) < 0;
 
 	private static void Compare(string remembered, string signingSpki)
 	{

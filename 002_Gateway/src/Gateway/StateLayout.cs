@@ -41,10 +41,10 @@ namespace Gateway
 			EnsureDirectory(journalDirectory);
 			// Exclusive handle. OpenOrCreate keeps existing content and starts writing at offset
 			// 0.
-			var expected=new FileStreamOptions{Mode=FileMode.OpenOrCreate,Access=FileAccess.Write,Share=FileShare.None};
+			var options=new FileStreamOptions{Mode=FileMode.OpenOrCreate,Access=FileAccess.Write,Share=FileShare.None};
 			if(!OperatingSystem.IsWindows())
-				expected.UnixCreateMode=UnixFileMode.UserRead | UnixFileMode.UserWrite;
-			return new FileStream(Path.Combine(journalDirectory,StringTable.Text148()),expected);
+				options.UnixCreateMode=UnixFileMode.UserRead | UnixFileMode.UserWrite;
+			return new FileStream(Path.Combine(journalDirectory,StringTable.Text148()),options);
 		}
 		private static void EnsureDirectory(string path)
 		{

@@ -49,20 +49,20 @@ internal sealed class GatewayPeerStore
         DirectoryExists();
         string file = PinPath(binding);
         // The temporary name is unique per call, so concurrent writers never share a temporary
-        // file. keep turns true only once this call has created the file, so the finally block
+        // file. pending turns true only once this call has created the file, so the finally block
         // never deletes another writer's file.
         string temporary = file + "." + Guid.NewGuid().ToString("N") + ".tmp";
         var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, Share = FileShare.None };
-        if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+        if (!OperatingSystem.IsWindows()) options.UnixCreateMode = PrivateFile;
         byte[] bytes = CompactJose.Serialize(new Pin(Version, binding, signingSpki));
         if (bytes.Length > MaximumPinBytes)
             throw new InvalidDataException("Запись знакомства превышает допустимый размер.");
-        bool keep = false;
+        bool pending = false;
         try
         {
             using (FileStream stream = File.Open(temporary, options))
             {
-                keep = true;
+                pending = true;
                 stream.Write(bytes);
                 stream.Flush(flushToDisk: true);
             }
@@ -78,11 +78,11 @@ internal sealed class GatewayPeerStore
             }
             // After a successful move the temporary file no longer exists, so there is nothing to
             // delete.
-            keep = false;
+            pending = false;
         }
         finally
         {
-            if (keep) File.Delete(temporary);
+            if (pending) File.Delete(temporary);
         }
     }
 
