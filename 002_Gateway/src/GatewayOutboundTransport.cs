@@ -134,10 +134,9 @@ internal static class GatewayOutboundTransport
         // connected, 1 means the peer is unavailable (the next transport is tried), and 2 means
         // authentication was rejected (connecting stops).
         var status = new byte[1];
-        ValueTask<int> read = transport.ReadAsync(status.AsMemory(), token);
         // WaitAsync makes the token end the wait even if the pipe read does not observe it.
-        int read1 = await read.AsTask().WaitAsync(token);
-        if (read1 != 1) throw new InvalidDataException("The transport helper ended before reporting its status.");
+        int read = await transport.ReadAsync(status.AsMemory(), token).AsTask().WaitAsync(token);
+        if (read != 1) throw new InvalidDataException("The transport helper ended before reporting its status.");
         return status[0] switch
         {
             0 => transport,

@@ -55,7 +55,7 @@ internal sealed class GatewayPqChannel : IAsyncDisposable
         using var wire = Start(helper, "identity-generate");
         // Closing stdin signals the helper that no input follows.
         await wire.DisposeInputAsync();
-        var identity = await ReadPublicAsync(wire, 8192, token);
+        var identity = await ReadPayloadAsync(wire, GatewayPqIdentity.MaximumKeySize, token);
         try { await wire.WaitForHelperExitAsync(token); return identity; }
         catch { CryptographicOperations.ZeroMemory(identity); throw; }
     }
@@ -128,7 +128,7 @@ internal sealed class GatewayPqChannel : IAsyncDisposable
         return new GatewayOutboundTransport.QuicPipeStream(Process.Start(info) ?? throw new IOException("Не удалось запустить helper постквантового канала."), arguments[0] == "auth-inner");
     }
 
-    private static async Task<byte[]> ReadPublicAsync(Stream wire, int maximumSize, CancellationToken token)
+    private static async Task<byte[]> ReadPayloadAsync(Stream wire, int maximumSize, CancellationToken token)
     {
         var header = new byte[3];
         await wire.ReadExactlyAsync(header.AsMemory(0, 1), token).AsTask().WaitAsync(token);
@@ -148,8 +148,8 @@ internal sealed class GatewayPqChannel : IAsyncDisposable
     {
         // Identities used for authentication are capped at 2624 bytes, below the 8192 allowed for
         // generated identities.
-        var result = await ReadPublicAsync(wire, 2624, token);
-        global::Gateway.SpkiDecoder.ValidateSpki(result);
+        var result = await ReadPayloadAsync(wire, SpkiDecoder.MaxEncodedLength, token);
+        SpkiDecoder.ValidateSpki(result);
         return result;
     }
 

@@ -7,7 +7,7 @@ internal static class GatewayPqRotationWire
 {
     private const byte ProtocolVersion = 2;
     private const byte ResponseOk = 0;
-    private const int EncodedLength = 4627;
+    private const int SignatureLength = 4627;
     private const int MaximumStatusLength = 16 * 1024;
     private const string StatusPath = "/brivira/v1/key-state";
 
@@ -24,10 +24,10 @@ internal static class GatewayPqRotationWire
         // Closing the helper's input marks the end of the request, and the reply is read only
         // after all input is sent.
         await wire.DisposeInputAsync().AsTask().WaitAsync(token);
-        var signature = await ReadPayload(wire, EncodedLength, token);
+        var signature = await ReadPayload(wire, SignatureLength, token);
         await WaitCleanExit(wire, process, 0, token);
         // ReadPayload accepts any size from 1 to 4627, so this check requires exactly 4627.
-        if (signature.Length != EncodedLength)
+        if (signature.Length != SignatureLength)
             throw new InvalidDataException("Помощник выдал подпись ротации неверной длины.");
         return signature;
     }
@@ -40,7 +40,7 @@ internal static class GatewayPqRotationWire
         CancellationToken token)
     {
         Validate(payload);
-        if (signature.Length != EncodedLength)
+        if (signature.Length != SignatureLength)
             return false;
         byte[] publicIdentity;
         try

@@ -36,8 +36,7 @@ internal sealed class GatewayRotationService : IDisposable
             var state = await ReadPairedStateAsync(token);
             if (state.Phase == "paused")
                 return null!;
-            var identityTask = _store.OpenStateIdentityAsync(state, token);
-            var identity = await identityTask;
+            var identity = await _store.OpenStateIdentityAsync(state, token);
             try
             {
                 // Each session is cancelled by its caller's token or by the next key rotation,
@@ -60,9 +59,9 @@ internal sealed class GatewayRotationService : IDisposable
         await _gate.WaitAsync(token);
         try
         {
-            var result = await _store.LoadStateWithFingerprintAsync(_lastVersion, token);
-            _lastVersion = result.Item1.Version;
-            return result.Item2;
+            var result = await _store.LoadStateWithAnnouncementAsync(_lastVersion, token);
+            _lastVersion = result.State.Version;
+            return result.Announcement;
         }
         finally { _gate.Release(); }
     }

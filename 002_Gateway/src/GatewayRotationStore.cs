@@ -89,17 +89,17 @@ internal sealed class GatewayRotationStore
 
     public async Task<GatewayPqRotationState> LoadStateAtVersionAsync(long minimumVersion, CancellationToken c)
     {
-        var state = await LoadStateWithFingerprintAsync(minimumVersion, c);
+        var state = await LoadStateWithAnnouncementAsync(minimumVersion, c);
         return state.State;
     }
 
-    public async Task<string> ReadFingerprintAtVersionAsync(long minimumVersion, CancellationToken c)
+    public async Task<string> ReadAnnouncementAtVersionAsync(long minimumVersion, CancellationToken c)
     {
-        var state = await LoadStateWithFingerprintAsync(minimumVersion, c);
-        return state.StateTransport;
+        var state = await LoadStateWithAnnouncementAsync(minimumVersion, c);
+        return state.Announcement;
     }
 
-    internal async Task<(GatewayPqRotationState State, string StateTransport)> LoadStateWithFingerprintAsync(
+    internal async Task<(GatewayPqRotationState State, string Announcement)> LoadStateWithAnnouncementAsync(
         long minimumVersion,
         CancellationToken c)
     {
@@ -137,11 +137,11 @@ internal sealed class GatewayRotationStore
             throw new InvalidOperationException("Отпечаток не совпадает с текущим основным ключом подписи.");
         }
         File.Delete(_statePath + ".initializing");
-        var observed = _clock.GetUtcNow() + _pauseDuration;
+        var resumeAt = _clock.GetUtcNow() + _pauseDuration;
         // Rounds up to a whole second so the pause is never shorter than configured. For example,
         // 100.2 s becomes 101, and 100.0 s stays 100.
-        var delayedWholeSecond = observed
-            .ToUnixTimeSeconds() + (observed.Ticks % TimeSpan.TicksPerSecond != 0
+        var delayedWholeSecond = resumeAt
+            .ToUnixTimeSeconds() + (resumeAt.Ticks % TimeSpan.TicksPerSecond != 0
             ? 1 : 0);
         var updated = loaded with
         {
@@ -223,7 +223,7 @@ internal sealed class GatewayRotationStore
             current.RevokedSigningKeyId is null) return;
         // A primary that carries a revocation can only come from a full rotation, so its version
         // must be a multiple of 3.
-        if (primaryVersion % 3 != 0) throw new InvalidDataException(
+        if (primaryVersion % VersionsPerRotation != 0) throw new InvalidDataException(
             "Версия основного комплекта не соответствует завершённой ротации.");
         // The new primary must match the signed state before anything is deleted. The handle is
         // only needed for that check.
@@ -248,7 +248,7 @@ internal sealed class GatewayRotationStore
         // Rotations advance the version by 3 (primary v, paused v+1, standby v+2, primary v+3), so
         // primary stores sit at 0, 3, 6… and every earlier one is retired. For example,
         // primaryVersion 6 visits stores 0 and 3.
-        for (var removed = 0L; removed < primaryVersion; removed += 3)
+        for (var removed = 0L; removed < primaryVersion; removed += VersionsPerRotation)
         {
             var store = _primaryStore(removed);
             var files = GetDatabaseFiles(store.DatabasePath);
@@ -343,7 +343,7 @@ internal sealed class GatewayRotationStore
         }
     }
 
-    private async Task<(GatewayPqRotationState State, string StateTransport)> ReadSignedStateAsync(
+    private async Task<(GatewayPqRotationState State, string Announcement)> ReadSignedStateAsync(
         string standbyIdentity,
         long minimumVersion,
         CancellationToken c)
@@ -360,10 +360,10 @@ internal sealed class GatewayRotationStore
         {
             throw new InvalidDataException("Некорректный файл подписанного состояния ротации.");
         }
-        var transport = Encoding.ASCII.GetString(buffer, 0, read);
+        var announcement = Encoding.ASCII.GetString(buffer, 0, read);
         var state = await GatewayPqRotationProtocol.VerifyAnnouncementAsync(
-            _helper, transport, _gatewayId, standbyIdentity, minimumVersion, c);
-        return (state, transport);
+            _helper, announcement, _gatewayId, standbyIdentity, minimumVersion, c);
+        return (state, announcement);
     }
 
     private async Task SignAndPersistStateAsync(
@@ -407,7 +407,7 @@ internal sealed class GatewayRotationStore
             if (parts is not [var ordinal, var fingerprint] ||
                 !long.TryParse(ordinal, NumberStyles.None,
                     CultureInfo.InvariantCulture, out var parsedOrdinal) ||
-                parsedOrdinal % 3 != 0 ||
+                parsedOrdinal % VersionsPerRotation != 0 ||
                 !GatewayPqRotationProtocol.IsValidKeyId(fingerprint) ||
                 !result.TryAdd(parsedOrdinal, fingerprint))
             {

@@ -49,7 +49,7 @@ internal static class GatewaySecureTunnel
     }
 
     internal static ValueTask WriteOpenAckAsync(Stream stream, CancellationToken token)
-        => stream.WriteAsync((ReadOnlyMemory<byte>)new[] { MessageOpen }, token);
+        => stream.WriteAsync(new[] { MessageOpen }, token);
 
     internal static void ValidateRouteName(string route)
     {

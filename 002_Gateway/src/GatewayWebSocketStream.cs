@@ -6,7 +6,7 @@ internal sealed class GatewayWebSocketStream:System.IO.Stream
 	/// Writes are split into messages of at most 16 KiB, so 40,000 bytes go out as 16,384, 16,384
 	/// and 7,232.
 	/// </summary>
-	const int Maximum=16*1024;
+	const int MaximumMessageBytes=16*1024;
 	/// <summary>
 	/// Empty binary messages are skipped up to this many per read, because returning 0 would signal
 	/// end of stream. Sixteen empty messages in a row throw.
@@ -75,7 +75,7 @@ internal sealed class GatewayWebSocketStream:System.IO.Stream
 		cancellationToken.ThrowIfCancellationRequested();
 		while(!buffer.IsEmpty)
 		{
-			var count=Math.Min(Maximum,buffer.Length);
+			var count=Math.Min(MaximumMessageBytes,buffer.Length);
 			await socket.SendAsync(buffer[..count],WebSocketMessageType.Binary,true,cancellationToken);
 			buffer=buffer[count..];
 		}
