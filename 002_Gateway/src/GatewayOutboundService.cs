@@ -5,7 +5,7 @@ using BriviRa;
 using BriviRa.Gateway;
 using Gateway;
 
-internal sealed partial class GatewayOutboundService(
+internal sealed class GatewayOutboundService(
     GatewayOutboundSettings settings,
     string exchangeSocket,
     Func<CancellationToken, Task<AuthenticationSession>> openIdentity,
@@ -116,7 +116,7 @@ internal sealed partial class GatewayOutboundService(
     /// <summary>
     /// The key is the table prefix plus the uppercase hex SHA-256 of the decoded SPKI bytes.
     /// </summary>
-    private bool IsBlacklisted(string request) => blacklist.Contains(App.Strings.StringTable.Text52() + Convert.ToHexString(SHA256.HashData(SpkiDecoder.DecodeBase64Spki(request))));
+    private bool IsBlacklisted(string peerIdentity) => blacklist.Contains(App.Strings.StringTable.Text52() + Convert.ToHexString(SHA256.HashData(SpkiDecoder.DecodeBase64Spki(peerIdentity))));
 
     private static async Task WriteWithTimeout(NetworkStream stream, byte[] response, CancellationToken stopping)
     {

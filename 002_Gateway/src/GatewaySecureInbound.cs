@@ -64,16 +64,15 @@ internal sealed class GatewaySecureInbound
 		try
 		{
 			context.RequestAborted.ThrowIfCancellationRequested();
-			// Inside this block the name admission is the token source, while the finally below
-			// still releases the semaphore field. A null source refuses the request with 403.
-			using var admission=enterIncoming(stopping);
-			if(admission is null)
+			// A null source means incoming connections are off, and the request is refused with 403.
+			using var incoming=enterIncoming(stopping);
+			if(incoming is null)
 			{
 				context.Response.StatusCode=StatusCodes.Status403Forbidden;
 				return;
 			}
 			using var wire=await context.WebSockets.AcceptWebSocketAsync();
-			await AcceptAsync(wire,ConnectionSource.ObserveTrustedUnixProxy(context),admission.Token);
+			await AcceptAsync(wire,ConnectionSource.ObserveTrustedUnixProxy(context),incoming.Token);
 		}
 		finally
 		{
@@ -89,13 +88,13 @@ internal sealed class GatewaySecureInbound
 		}
 		try
 		{
-			using var admission=enterIncoming(stopping);
-			if(admission is null)
+			using var incoming=enterIncoming(stopping);
+			if(incoming is null)
 			{
 				wire.Abort();
 				return;
 			}
-			await AcceptAsync(wire,new ConnectionSource(remoteIp,null),admission.Token);
+			await AcceptAsync(wire,new ConnectionSource(remoteIp,null),incoming.Token);
 		}
 		finally
 		{
@@ -136,13 +135,13 @@ internal sealed class GatewaySecureInbound
 				if(blacklist.Contains(fingerprint))
 					return;
 				rejection=ConnectionRejectionReason.Unauthorized;
-				var request=await GatewaySecureTunnel.ReadRouteNameAsync(channel.Stream,tunnelCancellation.Token);
-				if(!routes.TryGetRoute(request,out var route))
+				var routeName=await GatewaySecureTunnel.ReadRouteNameAsync(channel.Stream,tunnelCancellation.Token);
+				if(!routes.TryGetRoute(routeName,out var route))
 					return;
 				var keyId=CompactJose.GetKeyId(publicKey);
 				var authenticated=peerStates is null
 					? trust.Find(keyId,null)
-					: await peerStates.ResolveRotatedKeyAsync(keyId,request,trust,tunnelCancellation.Token);
+					: await peerStates.ResolveRotatedKeyAsync(keyId,routeName,trust,tunnelCancellation.Token);
 				if(authenticated is null)
 				{
 					rejection=ConnectionRejectionReason.Unauthorized;
@@ -151,7 +150,7 @@ internal sealed class GatewaySecureInbound
 				peer=new VerifiedConnectionPeer(fingerprint,ConnectionPeerRole.SecureClient,authenticated.Name,null);
 				rejection=ConnectionRejectionReason.InsufficientRole;
 				// Route names compare ordinally, so case must match the entry in TcpRoutes.
-				if(authenticated.Role!="gateway"||authenticated.TcpRoutes is null||!authenticated.TcpRoutes.Contains(request,StringComparer.Ordinal))
+				if(authenticated.Role!="gateway"||authenticated.TcpRoutes is null||!authenticated.TcpRoutes.Contains(routeName,StringComparer.Ordinal))
 					return;
 				rejection=ConnectionRejectionReason.GatewayFailure;
 				// The upstream is connected before the open acknowledgement, so a client is

@@ -20,7 +20,7 @@ public class Program
         try
         {
         // Handled before configuration loads, so it works with no environment set.
-        if (args is [ "--version" ]) { Console.WriteLine(typeof(Program).Assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()!.InformationalVersion); return 0; }
+        if (args is [ "--version" ]) { Console.WriteLine(typeof(Program).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()!.InformationalVersion); return 0; }
         if (args is not ([ "init" ] or [ "serve" ] or [ "init", "pq" ] or [ "learning", "status" ] or [ "learning", "disable" ] or [ "learning", "fingerprints" ] or [ "learning", "compare", _ ] or
             [ "rotation", "init" or "status" ] or [ "rotation", "revoke", _ ] or [ "direction", "status" ] or [ "direction", "incoming" or "outgoing", "on" or "off" ]))
         {
@@ -36,7 +36,7 @@ public class Program
         bool standaloneLoopback = socket is not null && settings.HttpRoutes.Length == 0 && settings.Wan is null && settings.Pull is null && settings.TcpRoutes is [{ UpstreamHost: "127.0.0.1" or "::1" }];
         if (!standaloneLoopback) { throw new InvalidDataException("An absolute socketPath and exactly one loopback TCP route are required."); }
         string? windowsOverridePath = OperatingSystem.IsWindows() ? TryGetOptionalAbsolutePath("BRIVIRA_WINDOWS_CONFIG") : null;
-        var autonomousConfig = windowsOverridePath is null ? null : Gateway.GatewayWindowsSettings.Parse(windowsOverridePath);
+        var windowsConfig = windowsOverridePath is null ? null : Gateway.GatewayWindowsSettings.Parse(windowsOverridePath);
         string? directOverridePath = TryGetOptionalAbsolutePath("BRIVIRA_DIRECT_CONFIG");
         var directConfig = directOverridePath is null ? null : DirectConfig.LoadSettings(directOverridePath);
         // Helper precedence runs from the environment variable to the direct configuration to the
@@ -230,7 +230,7 @@ public class Program
         {
             // Signed key-state is published over the native WSS listener, so one of the two direct
             // configurations must supply it.
-            if (directConfig?.WssAddress is null && autonomousConfig?.WssAddress is null)
+            if (directConfig?.WssAddress is null && windowsConfig?.WssAddress is null)
             { throw new InvalidDataException("Key rotation requires the native post-quantum WSS listener for signed status."); }
             using var timeout = new CancellationTokenSource(transactionTimeout);
             // One rotation poll completes before any listener starts.
@@ -268,12 +268,12 @@ public class Program
         var tasks = new List<Task>();
         try
         {
-        if (directConfig is not null || autonomousConfig is not null)
+        if (directConfig is not null || windowsConfig is not null)
         {
             // Continuations run asynchronously so the direct service's signalling thread does not
             // resume startup inline. Startup waits until that service reports itself ready.
             var direct = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-            tasks.Add(GatewayDirectService.ServeAsync(directConfig, autonomousConfig, helper, socket!, controlHost.SocketPath,
+            tasks.Add(GatewayDirectService.ServeAsync(directConfig, windowsConfig, helper, socket!, controlHost.SocketPath,
                 tunnel, settings.MaximumConcurrentTunnels, transactionTimeout, rotation is not null, direct, tunnelStopping.Token));
             await direct.Task;
         }

@@ -4,7 +4,7 @@ using App.Strings;
 
 namespace Gateway;
 
-internal static partial class SpkiDecoder
+internal static class SpkiDecoder
 {
 	private const int PublicKeySize = 2_592;
 	internal const int MaxEncodedLength = 2_624;
