@@ -30,15 +30,15 @@ sealed record LocalRelaySettings(
 		// Directories, devices and reparse points are refused before the file is opened.
 		if ((File.GetAttributes(path) & (FileAttributes.Directory | FileAttributes.Device | FileAttributes.ReparsePoint)) != 0)
 			throw new InvalidDataException(StringTable.Text175());
-		using FileStream f = File.OpenRead(path);
-		// One byte past the limit, so a file over 32768 bytes fills the buffer and shows as n >
+		using FileStream stream = File.OpenRead(path);
+		// One byte past the limit, so a file over 32768 bytes fills the buffer and shows as length >
 		// SettingsMaxBytes rather than being silently cut short.
-		var buf = new byte[SettingsMaxBytes + 1];
+		var buffer = new byte[SettingsMaxBytes + 1];
 		// Returns fewer bytes only at end of file; an empty file gives 0 and is rejected.
-		int n = f.ReadAtLeast(buf, buf.Length, throwOnEndOfStream: false);
-		if (n > SettingsMaxBytes || n == 0)
+		int length = stream.ReadAtLeast(buffer, buffer.Length, throwOnEndOfStream: false);
+		if (length > SettingsMaxBytes || length == 0)
 			throw new InvalidDataException(StringTable.Text176());
-		return BriviRa.Exchange.CompactJose.Deserialize<T>(buf.AsSpan(0, n));
+		return BriviRa.Exchange.CompactJose.Deserialize<T>(buffer.AsSpan(0, length));
 	}
 
 	/// The socket path must be a fully qualified file path whose directory
