@@ -27,7 +27,7 @@ namespace Gateway
 		{
 			return new DailyConnectionJournal(journalDirectory,TimeZoneInfo.Utc);
 		}
-		public void ValidateKeys(string name,Guid id)
+		public void ValidateKeys(string directory,Guid id)
 		{
 			validateKeys();
 			this.OpenJournal();
