@@ -55,9 +55,7 @@ public sealed class BlacklistStore
         // checked only its ancestors.
         RejectSpecialFile(configuredLibrary);
         if (!OperatingSystem.IsWindows() &&
-            File.GetUnixFileMode(databaseFile) !=
-            (UnixFileMode.UserRead | UnixFileMode.UserWrite |
-             UnixFileMode.UserExecute))
+            File.GetUnixFileMode(databaseFile) != PrivateDirectory)
             throw new InvalidOperationException(
                 "The BriviRa database must be a private single-user file.");
         // SQLite has to be initialized before the first Database.Open below.
@@ -74,8 +72,7 @@ public sealed class BlacklistStore
             };
             if (!OperatingSystem.IsWindows())
                 // Process umask may restrict, but never widen, an POSIX mode.
-                options.UnixCreateMode =
-                    UnixFileMode.UserRead | UnixFileMode.UserWrite;
+                options.UnixCreateMode = PrivateFile;
             try
             {
                 using (new FileStream(configuredPath, options)) { }
@@ -89,8 +86,7 @@ public sealed class BlacklistStore
         // mode 0640 is rejected.
         RejectSpecialFile(configuredPath);
         if (!OperatingSystem.IsWindows() &&
-            File.GetUnixFileMode(configuredPath) !=
-            (UnixFileMode.UserRead | UnixFileMode.UserWrite))
+            File.GetUnixFileMode(configuredPath) != PrivateFile)
             throw new InvalidOperationException(
                 "The local blacklist must be private to the BriviRa identity.");
 

@@ -199,7 +199,7 @@ public sealed class DailyConnectionJournal
         };
         // New files are created 0600, the mode Exists requires on later opens.
         if (!OperatingSystem.IsWindows())
-            options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+            options.UnixCreateMode = PrivateFile;
         return new FileStream(path, options);
     }
 
@@ -212,8 +212,7 @@ public sealed class DailyConnectionJournal
             // journal files, and a journal file must be owner-only. Never follow them.
             if ((attributes & (FileAttributes.Directory | FileAttributes.Device |
                 FileAttributes.ReparsePoint)) != 0 ||
-                !OperatingSystem.IsWindows() && File.GetUnixFileMode(path) !=
-                (UnixFileMode.UserRead | UnixFileMode.UserWrite))
+                !OperatingSystem.IsWindows() && File.GetUnixFileMode(path) != PrivateFile)
                 throw new InvalidOperationException(
                     "A connection-journal data path has an invalid type or is not private.");
             return true;
