@@ -78,10 +78,10 @@ internal sealed class GatewayTrustRegistry
         for (var current = Directory.GetParent(_path); current is not null; current = current.Parent)
             if ((current.Attributes & (FileAttributes.Directory | FileAttributes.ReparsePoint)) != FileAttributes.Directory)
                 throw new InvalidDataException("Каталог реестра доверия должен быть физическим.");
-        var isLink = (File.GetAttributes(_path) & (FileAttributes.Directory | FileAttributes.Device | FileAttributes.ReparsePoint)) != 0;
+        var isSpecial = (File.GetAttributes(_path) & (FileAttributes.Directory | FileAttributes.Device | FileAttributes.ReparsePoint)) != 0;
         // On Unix the mode must be exactly owner-read or owner-read-write, so any group, other or
         // execute bit rejects the file. Windows skips this check.
-        if (isLink || (!OperatingSystem.IsWindows() && File.GetUnixFileMode(_path) is not (UnixFileMode.UserRead or
+        if (isSpecial || (!OperatingSystem.IsWindows() && File.GetUnixFileMode(_path) is not (UnixFileMode.UserRead or
             (UnixFileMode.UserWrite | UnixFileMode.UserRead))))
             throw new InvalidDataException("Реестр доверия должен быть защищённым файлом.");
         // FileShare.Delete lets the file be replaced or removed while this read holds it open.

@@ -34,7 +34,7 @@ internal sealed record LocalRelaySettings(string SocketPath, string[] AllowedSou
         // The relay socket directory may neither contain nor sit inside the admin or exchange
         // socket directory. For example, /run/bp/relay is inside /run/bp, so it clashes with
         // /run/bp/admin.sock.
-        if (SharesMount(directory, adminSocket) || exchangeSocket is not null && SharesMount(directory, exchangeSocket))
+        if (IsNestedDirectory(directory, adminSocket) || exchangeSocket is not null && IsNestedDirectory(directory, exchangeSocket))
             throw new InvalidDataException("Локальный вход требует отдельного каталога Unix-сокета.");
     }
     public static IPNetwork ParseSource(string source)
@@ -50,7 +50,7 @@ internal sealed record LocalRelaySettings(string SocketPath, string[] AllowedSou
         return !IPNetwork.TryParse(source, out var network) || network.PrefixLength == 0
             ? throw new InvalidDataException("Укажите локальную сеть CIDR с ненулевой длиной префикса.") : network;
     }
-    internal static bool SharesMount(string directory, string socket)
+    internal static bool IsNestedDirectory(string directory, string socket)
     {
         var socketDirectory = Path.GetDirectoryName(Path.GetFullPath(socket))!;
         return IsSameOrChild(directory, socketDirectory) || IsSameOrChild(socketDirectory, directory);
