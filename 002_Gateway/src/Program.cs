@@ -119,7 +119,7 @@ public class Program
         if (args is ["init"] or ["init", "pq"])
         {
             using var journal = state.OpenJournalWriter();
-            using var identityTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(settings.UpstreamTimeoutSeconds));
+            using var identityTimeout = new CancellationTokenSource(transactionTimeout);
             Task<GatewayPqIdentity> CreateOrLoadIdentityAsync() => keys.CreateOrLoadAsync(token => GatewayPqChannel.GenerateIdentityAsync(helper, token), identityTimeout.Token);
             if (args.Length == 2)
             {
@@ -212,7 +212,7 @@ public class Program
         {
             if (args[1] is "fingerprints" or "compare")
             {
-                using var identityTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(settings.UpstreamTimeoutSeconds));
+                using var identityTimeout = new CancellationTokenSource(transactionTimeout);
                 using var active = await GetKeyRotationAsync(identityTimeout.Token, true) ?? throw new InvalidOperationException("Gateway key rotation is paused.");
                 var local = await GatewayPqChannel.ReadPublicIdentityAsync(helper, active.Identity, identityTimeout.Token);
                 Console.WriteLine(args is ["learning", "compare", var peerReport] ? fingerprints.Compare(local, ReadFingerprintReport(peerReport)) : fingerprints.Report(local));
