@@ -130,7 +130,7 @@ internal sealed class GatewayRotationStore
         {
             // A key recorded in the revocation ledger was revoked and retired earlier, so this
             // counts as already done.
-            if (Load(RevocationsPath).ContainsValue(expectedPrimarySigningKeyId))
+            if (LoadLedger(RevocationsPath).ContainsValue(expectedPrimarySigningKeyId))
             {
                 return loaded;
             }
@@ -235,7 +235,7 @@ internal sealed class GatewayRotationStore
         var protectedFiles = GetDatabaseFiles(_primaryStore(primaryVersion).DatabasePath)
             .Concat(GetDatabaseFiles(_standbyStore.DatabasePath))
             .ToHashSet(comparison);
-        var ledger = Load(RevocationsPath);
+        var ledger = LoadLedger(RevocationsPath);
         var before = ledger.Count;
         // This is the primary just replaced. For primaryVersion 3 it is 0, the only store whose
         // fingerprint can be recovered from the signed RevokedSigningKeyId.
@@ -393,7 +393,7 @@ internal sealed class GatewayRotationStore
     private static string[] GetDatabaseFiles(string path) =>
         [path + StringTable.Text137(), path + StringTable.Text138(), path + StringTable.Text139(), path];
 
-    private static System.Collections.Generic.SortedDictionary<long, string> Load(
+    private static System.Collections.Generic.SortedDictionary<long, string> LoadLedger(
         string path)
     {
         var result = new System.Collections.Generic.SortedDictionary<long, string>();
